@@ -138,7 +138,7 @@ namespace WinRecovery
 
                 if (!proPlanActive)
                 {
-                    var sponsorTask = new PelralixSponsorClient().GetirAktifSponsorAsync(UygulamaKodu, forceRefresh: false);
+                    var sponsorTask = new PelralixSponsorClient().GetirAktifSponsorAsync(UygulamaKodu, proLisansMi: false);
                     // Waits at most 12 s. WhenAny does not cancel the fetch, and its result is not
                     // read here.
                     await System.Threading.Tasks.Task.WhenAny(sponsorTask, System.Threading.Tasks.Task.Delay(12000));

@@ -101,7 +101,7 @@ namespace PELRALIX.Client.Sdk.Sponsor
         /// Duyuruyu indirir, medyayı diske kopyalar.
         /// İnternet yoksa eski önbellek döner. Aktif kampanya yoksa önbellek ve yerel medya silinir ve null döner.
         /// </summary>
-        public async Task<PelralixSponsorData> GetirAktifSponsorAsync(string uygulamaKodu, bool proLisansMi)
+        public async Task<PelralixSponsorData> GetirAktifSponsorAsync(string uygulamaKodu, bool proLisansMi = false)
         {
             // Pro licenses get no campaign, and the cache is left as it is.
             if (proLisansMi) { return null; }

@@ -7,7 +7,9 @@ using System.Management;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.Serialization;
+#if WINDOWS
 using System.Windows;
+#endif
 using PELRALIX.Client.Sdk.Hardware;
 using PELRALIX.Client.Sdk.Security;
 
@@ -59,6 +61,7 @@ namespace PELRALIX.Client.Sdk.Telemetry
 
             _isInitialized = true;
 
+#if WINDOWS
             // WPF UI Dispatcher üzerindeki hataları yakala
             if (System.Windows.Application.Current != null)
             {
@@ -66,6 +69,7 @@ namespace PELRALIX.Client.Sdk.Telemetry
                 // is created leaves UI-thread errors uncaught on this path.
                 System.Windows.Application.Current.DispatcherUnhandledException += OnDispatcherUnhandledException;
             }
+#endif
 
             // Arka plan iş parçacıkları (thread) üzerindeki evrensel hataları yakala
             AppDomain.CurrentDomain.UnhandledException += OnAppDomainUnhandledException;
@@ -74,6 +78,7 @@ namespace PELRALIX.Client.Sdk.Telemetry
             TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
         }
 
+#if WINDOWS
         private static void OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
             // Every handler swallows its own failures so that reporting never raises a new error
@@ -85,6 +90,7 @@ namespace PELRALIX.Client.Sdk.Telemetry
             }
             catch { }
         }
+#endif
 
         private static void OnAppDomainUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
