@@ -22,14 +22,14 @@ namespace WinRecovery.Tests.Preview
 
         public void Dispose() => _device.Dispose();
 
-        /// <summary>64 KiB of zeros holding a PNG at 4096, a JPEG header at 8192, an MP4 header at 12288 and text at 20000.</summary>
+        /// <summary>64 KiB of zeros holding a carved PNG at 4096, a JPEG header at 8192, an MP4 header at 12288 and text at 20000.</summary>
         private static byte[] MakeDisk()
         {
             var data = new byte[65536];
             Png.CopyTo(data, 4096);
             Convert.FromHexString("FFD8FFE000104A464946").CopyTo(data, 8192);
             "\0\0\0\u0018ftypisom"u8.ToArray().CopyTo(data, 12288);
-            "The quick brown fox jumps\r\nover the lazy dog.\x01"u8.ToArray().CopyTo(data, 20000);
+            "plain text\r\n"u8.ToArray().CopyTo(data, 20000);
             return data;
         }
 
@@ -49,15 +49,18 @@ namespace WinRecovery.Tests.Preview
         }
 
         [Fact]
-        public void HexPreviewPadsShortLastLine()
+        public void HexPreviewOfDeletedTextPadsShortLastLine()
         {
-            PreviewResult r = HexPreviewEngine.GeneratePreview(At(20000, 46), _device, 1024);
+            using RawImageDevice device = TestSupport.OpenImage("fat12.img.gz");
+            PreviewResult r = HexPreviewEngine.GeneratePreview(RecoveryEngineTests.DeletedEntries(device).Single(e => e.Name == "lost-notes.txt"), device, 1024);
 
-            Assert.Equal(("Bilinmiyor", 46), (r.HeaderSignature, r.BytesRead));
+            Assert.Equal(("Bilinmiyor", 73), (r.HeaderSignature, r.BytesRead));
             Assert.Equal(string.Join(Environment.NewLine,
-                "00000000  54 68 65 20 71 75 69 63 6B 20 62 72 6F 77 6E 20  The quick brown ",
-                "00000010  66 6F 78 20 6A 75 6D 70 73 0D 0A 6F 76 65 72 20  fox jumps..over ",
-                "00000020  74 68 65 20 6C 61 7A 79 20 64 6F 67 2E 01        the lazy dog..",
+                "00000000  57 69 6E 52 65 63 6F 76 65 72 79 20 74 65 73 74  WinRecovery test",
+                "00000010  20 6E 6F 74 65 73 0A 6C 69 6E 65 20 74 77 6F 20   notes.line two ",
+                "00000020  6F 66 20 74 68 65 20 64 65 6C 65 74 65 64 20 66  of the deleted f",
+                "00000030  69 6C 65 0A 6C 69 6E 65 20 74 68 72 65 65 2C 20  ile.line three, ",
+                "00000040  74 68 65 20 6C 61 73 74 0A                       the last.",
                 ""), r.HexDump);
         }
 
@@ -72,7 +75,8 @@ namespace WinRecovery.Tests.Preview
         [Fact]
         public void HexPreviewFlagsZeroFilledFileAndFailsWithoutDataSource()
         {
-            PreviewResult zero = HexPreviewEngine.GeneratePreview(At(40000, 3000), _device, 1024);
+            using RawImageDevice fat16 = TestSupport.OpenImage("fat16.img.gz");
+            PreviewResult zero = HexPreviewEngine.GeneratePreview(RecoveryEngineTests.DeletedEntries(fat16).Single(e => e.Name == "_EROS.TXT"), fat16, 1024);
             PreviewResult none = HexPreviewEngine.GeneratePreview(new FileEntry { Name = "a.bin", Size = 10 }, _device, 1024);
 
             Assert.Equal((true, true, 1024), (zero.Success, zero.IsZeroFilled, zero.BytesRead));
@@ -111,7 +115,8 @@ namespace WinRecovery.Tests.Preview
         [Theory]
         [InlineData(40000, 3000)]   // zero-filled
         [InlineData(70000, 3000)]   // beyond the device
-        [InlineData(20000, 46)]     // text, not an image
+        [InlineData(12288, 100)]    // an MP4, not an image
+        [InlineData(20000, 12)]     // text, no known header
         [InlineData(-1, 100)]       // no data source
         public void ImagePreviewFailsWithMessage(long offset, long size)
         {

@@ -14,7 +14,7 @@ namespace WinRecovery.Tests.Recovery
     [Collection("Engine")]
     public sealed class RecoveryEngineTests : IDisposable
     {
-        /// <summary>3 MiB of a fixed pattern. The first 4 KiB is zero, so no file system is found and cluster N lies at N * 4096.</summary>
+        /// <summary>3 MiB of a fixed pseudo-random pattern.</summary>
         internal static readonly byte[] Disk = MakeDisk();
         private readonly RawImageDevice _device = OpenRaw(Disk);
         private readonly string _target = Path.Combine(Path.GetTempPath(), "wr-rec-" + Guid.NewGuid().ToString("N"));
@@ -30,7 +30,6 @@ namespace WinRecovery.Tests.Recovery
         {
             var data = new byte[3 << 20];
             new Random(5).NextBytes(data);
-            Array.Clear(data, 0, 4096);
             return data;
         }
 
@@ -45,26 +44,51 @@ namespace WinRecovery.Tests.Recovery
 
         internal static string Sha(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
 
-        public static IEnumerable<object[]> Sources()
+        /// <summary>The deleted files of the test images (Data/make-images.sh).</summary>
+        internal static readonly byte[] Notes = "WinRecovery test notes\nline two of the deleted file\nline three, the last\n"u8.ToArray();
+        internal static readonly byte[] Big = Enumerable.Range(0, 10000).Select(i => (byte)(i % 251)).ToArray();
+
+        /// <summary>Deleted entries of an NTFS or FAT image, found as the app finds them.</summary>
+        internal static List<IFileEntry> DeletedEntries(IBlockDevice device)
         {
-            yield return new object[] { new FileEntry { Name = "r.txt", Size = 5, ResidentData = "hello"u8.ToArray() }, "hello"u8.ToArray() };
+            IFileSystem fs = NtfsFileSystem.TryDetect(device) ? new NtfsFileSystem(device) : FatFileSystem.TryDetect(device) ? new FatFileSystem(device) : null;
+            using (fs) return fs.EnumerateDeleted().ToList();
+        }
+
+        [Theory]
+        [InlineData("ntfs.img.gz", "lost-notes.txt", false)] // resident data
+        [InlineData("ntfs.img.gz", "big.bin", false)]        // one extent, longer than the file
+        [InlineData("fat16.img.gz", "_IG.BIN", true)]        // the start cluster alone
+        public void WritesDeletedFileOfImageWithItsSha256(string image, string name, bool startClusterOnly)
+        {
+            using RawImageDevice device = TestSupport.OpenImage(image);
+            IFileEntry entry = DeletedEntries(device).Single(e => e.Name == name);
+            if (startClusterOnly) entry = new FileEntry { Name = name, Size = entry.Size, ClusterStart = entry.ClusterStart };
+            byte[] expected = name == "lost-notes.txt" ? Notes : Big;
+
+            RecoveryEngine.RecoverFile(entry, device, _target, false, null, out string sha, out int zeroed);
+
+            Assert.Equal(expected, File.ReadAllBytes(Path.Combine(_target, name)));
+            Assert.Equal((Sha(expected), 0), (sha, zeroed));
+        }
+
+        public static IEnumerable<object[]> SyntheticSources()
+        {
             // Out-of-order extents with a sparse run; Size stops inside the last extent.
             var extents = new List<DataExtent> { new DataExtent(20000, 3000, false), new DataExtent(0, 1000, true), new DataExtent(9000, 5000, false) };
             yield return new object[] { new FileEntry { Name = "e.bin", Size = 8500, Extents = extents }, Part(20000, 3000).Concat(new byte[1000]).Concat(Part(9000, 4500)).ToArray() };
             // A carved entry: unaligned raw offset, longer than one read chunk.
             yield return new object[] { new FileEntry { Name = "c.bin", Size = 1_600_123, RawByteOffset = 1_000_001 }, Part(1_000_001, 1_600_123) };
-            yield return new object[] { new FileEntry { Name = "k.bin", Size = 10000, ClusterStart = 2 }, Part(8192, 10000) };
         }
 
         [Theory]
-        [MemberData(nameof(Sources))]
-        public void WritesWholeFileWithItsSha256(FileEntry entry, byte[] expected)
+        [MemberData(nameof(SyntheticSources))]
+        public void WritesSparseExtentsAndCarvedFile(FileEntry entry, byte[] expected)
         {
             RecoveryEngine.RecoverFile(entry, _device, _target, false, null, out string sha, out int zeroed);
 
             Assert.Equal(expected, File.ReadAllBytes(Path.Combine(_target, entry.Name)));
-            Assert.Equal(Sha(expected), sha);
-            Assert.Equal(0, zeroed);
+            Assert.Equal((Sha(expected), 0), (sha, zeroed));
         }
 
         [Fact]

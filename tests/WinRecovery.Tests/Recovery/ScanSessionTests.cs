@@ -28,30 +28,29 @@ namespace WinRecovery.Tests.Recovery
         [Fact]
         public void LoadedSessionHasSameEntriesAndRecoversSameSha256()
         {
-            var dates = new FileTimes(new DateTimeOffset(2023, 5, 6, 7, 8, 9, 123, TimeSpan.FromHours(3)), new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.Zero), null);
-            var entries = new[]
-            {
-                new FileEntry { Name = "e.bin", Path = @"\d\e.bin", Kind = FileSystemEntryKind.File, Size = 7000, Deleted = true, Recovery = RecoveryPriority.Low, ClusterStart = 4, Meta = 40, Dates = dates,
-                    Extents = new List<DataExtent> { new DataExtent(30000, 4096, false), new DataExtent(0, 4096, true) } },
-                new FileEntry { Name = "r.txt", Size = 3, ResidentData = new byte[] { 7, 8, 9 }, Meta = 41 },
-                new FileEntry { Name = "carved_00002710.jpg", Path = @"\Carved\jpg", Size = 5000, RawByteOffset = 10000, Recovery = RecoveryPriority.Impossible, Meta = 1 }
-            };
-            var session = new ScanSession { DeviceDisplayName = "disk.img", DeviceTotalBytes = 42, FileSystemName = "NTFS" };
+            using RawImageDevice device = TestSupport.OpenImage("ntfs.img.gz");
+            List<IFileEntry> entries = RecoveryEngineTests.DeletedEntries(device);
+            entries.Add(new FileEntry { Name = "carved_00140E00.bin", Path = @"\Carved\bin", Size = 10000, RawByteOffset = 0x140E00, Recovery = RecoveryPriority.Impossible });
+            var session = new ScanSession { DeviceDisplayName = "ntfs.img", DeviceTotalBytes = device.TotalBytes, FileSystemName = "NTFS" };
             session.Entries.AddRange(entries.Select(SerializableFileEntry.FromEntry));
 
             ScanSessionManager.SaveSession(_path, session);
             ScanSession loaded = ScanSessionManager.LoadSession(_path);
 
-            Assert.Equal(("disk.img", 42L, "NTFS", session.CreatedAtString), (loaded.DeviceDisplayName, loaded.DeviceTotalBytes, loaded.FileSystemName, loaded.CreatedAtString));
-            Assert.Equal(entries.Select(Members), loaded.Entries.Select(Members));
-            using RawImageDevice device = RecoveryEngineTests.OpenRaw(RecoveryEngineTests.Disk);
+            Assert.Equal(("ntfs.img", device.TotalBytes, "NTFS", session.CreatedAtString), (loaded.DeviceDisplayName, loaded.DeviceTotalBytes, loaded.FileSystemName, loaded.CreatedAtString));
+            Assert.Equal(entries.Select(e => Members((IExtendedFileEntry)e)), loaded.Entries.Select(Members));
             string target = Path.Combine(Path.GetTempPath(), "wr-ses-" + Guid.NewGuid().ToString("N"));
-            for (int i = 0; i < entries.Length; i++)
+            var hashes = new List<string>();
+            for (int i = 0; i < entries.Count; i++)
             {
+                if (!VolumeGeometry.HasReadableDataSource(entries[i])) continue;
                 RecoveryEngine.RecoverFile(entries[i], device, target, false, null, out string original, out _);
                 RecoveryEngine.RecoverFile(loaded.Entries[i], device, target, false, null, out string reloaded, out _);
                 Assert.Equal(original, reloaded);
+                hashes.Add(reloaded);
             }
+            string notes = RecoveryEngineTests.Sha(RecoveryEngineTests.Notes), big = RecoveryEngineTests.Sha(RecoveryEngineTests.Big);
+            Assert.Equal(new[] { notes, big, big }, hashes);
         }
 
         [Theory]
