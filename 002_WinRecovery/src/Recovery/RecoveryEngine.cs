@@ -21,6 +21,11 @@ namespace WinRecovery.Recovery
         /// <summary>Windows dosya adlarında bulunamayan karakterler (0-31 arası kontrol karakterleri ayrıca elenir).</summary>
         private static readonly char[] InvalidNameChars = { '<', '>', ':', '"', '/', '\\', '|', '?', '*' };
 
+        /// <summary>
+        /// Kaydı targetDirectory altına (istenirse kaydın klasör yoluyla) yazar. Aynı adda dosya
+        /// varsa ada " (1)", " (2)"... eklenir. Veri kaynağı olmayan kayıtta
+        /// InvalidOperationException fırlatır.
+        /// </summary>
         public static void RecoverFile(IFileEntry entry, IBlockDevice device, string targetDirectory, bool preserveDirectoryStructure, BadSectorMap badSectorMap, out string sha256, out int zeroedSectorCount)
         {
             WinRecoveryEngineGuard.AcquireSession();
@@ -54,7 +59,10 @@ namespace WinRecovery.Recovery
                 else if (ext != null && ext.Extents != null && ext.Extents.Count > 0)
                 {
                     // Extents are written in list order up to Size, so the slack of the last
-                    // cluster is not written. Sparse extents become zeros without being counted.
+                    // cluster is not written; extents that end short of Size leave the file
+                    // shorter, as in VolumeGeometry's readers. Sparse extents become zeros without
+                    // being counted. An extent outside the device is read as unreadable sectors,
+                    // and the extents after it are still written.
                     long remaining = entry.Size;
                     for (int i = 0; i < ext.Extents.Count && remaining > 0; i++)
                     {
