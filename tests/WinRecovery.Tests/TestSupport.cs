@@ -16,13 +16,18 @@ namespace WinRecovery.Tests
 
     internal static class TestSupport
     {
-        /// <summary>Keeps every per-app record and cache of the SDK in a fresh folder of this run.</summary>
+        private static readonly string RunFolder = Path.Combine(Path.GetTempPath(), "wr-tests-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>Keeps every per-app record, cache and unpacked image of this run in one folder, removed at exit.</summary>
         [ModuleInitializer]
         internal static void IsolateAppData()
         {
-            string root = Path.Combine(Path.GetTempPath(), "wr-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(root);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
+            Directory.CreateDirectory(RunFolder);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", RunFolder);
+            AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+            {
+                try { Directory.Delete(RunFolder, true); } catch { }
+            };
         }
 
         /// <summary>The values an activation server sends in the token's eng claim (test data).</summary>
@@ -34,7 +39,7 @@ namespace WinRecovery.Tests
         /// <summary>Unpacks Data/NAME.gz into a temp file and opens it as the app opens an image.</summary>
         internal static RawImageDevice OpenImage(string gzName)
         {
-            string target = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".img");
+            string target = Path.Combine(RunFolder, Guid.NewGuid().ToString("N") + ".img");
             using (var source = new GZipStream(File.OpenRead(Path.Combine(AppContext.BaseDirectory, "Data", gzName)), CompressionMode.Decompress))
             using (var output = File.Create(target))
             {
