@@ -20,32 +20,10 @@ namespace WinRecovery.Preview
         /// </summary>
         public static PreviewResult GeneratePreview(IFileEntry entry, IBlockDevice device, int maxBytes)
         {
-            if (entry == null || device == null)
+            string error = ReadEntryPrefix(entry, device, maxBytes, out byte[] buffer, out int bytesRead);
+            if (error != null)
             {
-                return new PreviewResult { Success = false, ErrorMessage = "Girdi veya aygıt boş." };
-            }
-
-            if (!VolumeGeometry.HasReadableDataSource(entry))
-            {
-                return new PreviewResult { Success = false, ErrorMessage = "Dosya boyutu veya küme bilgisi mevcut değil." };
-            }
-
-            int readSize = (int)Math.Min(entry.Size, maxBytes);
-            byte[] buffer = new byte[readSize];
-            int bytesRead;
-
-            try
-            {
-                bytesRead = VolumeGeometry.ReadEntryPrefix(device, entry, buffer, readSize);
-            }
-            catch (Exception ex)
-            {
-                return new PreviewResult { Success = false, ErrorMessage = $"Disk okuma hatası: {ex.Message}" };
-            }
-
-            if (bytesRead <= 0)
-            {
-                return new PreviewResult { Success = false, ErrorMessage = "Sektör verisi okunamadı." };
+                return new PreviewResult { Success = false, ErrorMessage = error };
             }
 
             // A zeroed area is still a successful read; the caller shows it as overwritten data.
@@ -58,6 +36,30 @@ namespace WinRecovery.Preview
                 BytesRead = bytesRead,
                 HexDump = BuildHexDump(buffer, bytesRead)
             };
+        }
+
+        /// <summary>
+        /// Kaydın ilk maxBytes baytını (dosya daha kısaysa tamamını) okur; okunamazsa hata mesajı,
+        /// okunursa null döner. Görsel ön izleme de bunu kullanır.
+        /// </summary>
+        internal static string ReadEntryPrefix(IFileEntry entry, IBlockDevice device, int maxBytes, out byte[] buffer, out int bytesRead)
+        {
+            buffer = null;
+            bytesRead = 0;
+            if (entry == null || device == null) return "Girdi veya aygıt boş.";
+            if (!VolumeGeometry.HasReadableDataSource(entry)) return "Dosya boyutu veya küme bilgisi mevcut değil.";
+
+            buffer = new byte[(int)Math.Min(entry.Size, maxBytes)];
+            try
+            {
+                bytesRead = VolumeGeometry.ReadEntryPrefix(device, entry, buffer, buffer.Length);
+            }
+            catch (Exception ex)
+            {
+                return $"Disk okuma hatası: {ex.Message}";
+            }
+
+            return bytesRead > 0 ? null : "Sektör verisi okunamadı.";
         }
 
         /// <summary>

@@ -52,32 +52,10 @@ namespace WinRecovery.Preview
         /// </summary>
         public static ImagePreviewResult GenerateImagePreview(IFileEntry entry, IBlockDevice device)
         {
-            if (entry == null || device == null)
+            string error = HexPreviewEngine.ReadEntryPrefix(entry, device, MaxImageReadBytes, out byte[] buffer, out int bytesRead);
+            if (error != null)
             {
-                return new ImagePreviewResult { Success = false, ErrorMessage = "Girdi veya aygıt boş." };
-            }
-
-            if (!VolumeGeometry.HasReadableDataSource(entry))
-            {
-                return new ImagePreviewResult { Success = false, ErrorMessage = "Dosya boyutu veya küme bilgisi mevcut değil." };
-            }
-
-            int readSize = (int)Math.Min(entry.Size, MaxImageReadBytes);
-            byte[] buffer = new byte[readSize];
-            int bytesRead;
-
-            try
-            {
-                bytesRead = VolumeGeometry.ReadEntryPrefix(device, entry, buffer, readSize);
-            }
-            catch (Exception ex)
-            {
-                return new ImagePreviewResult { Success = false, ErrorMessage = $"Disk okuma hatası: {ex.Message}" };
-            }
-
-            if (bytesRead <= 0)
-            {
-                return new ImagePreviewResult { Success = false, ErrorMessage = "Sektör verisi okunamadı." };
+                return new ImagePreviewResult { Success = false, ErrorMessage = error };
             }
 
             if (VolumeGeometry.IsBufferAllZero(buffer, bytesRead))

@@ -1,8 +1,6 @@
 using System;
 using System.Net;
-using System.Net.Http;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using PELRALIX.Client.Sdk.Security;
 using WinRecovery.Core;
@@ -21,28 +19,6 @@ namespace WinRecovery.Tests.Engine
         public EngineGateTests()
         {
             TestSupport.UnlockEngine();
-        }
-
-        /// <summary>An activation server stand-in, answered in process; it never grants activation.</summary>
-        private sealed class RefusingServer : HttpMessageHandler
-        {
-            private readonly HttpStatusCode _status;
-            private readonly string _body;
-            public int Requests;
-            public string RequestBody;
-
-            public RefusingServer(HttpStatusCode status, string body)
-            {
-                _status = status;
-                _body = body;
-            }
-
-            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-            {
-                Requests++;
-                RequestBody = await request.Content.ReadAsStringAsync(cancellationToken);
-                return new HttpResponseMessage(_status) { Content = new StringContent(_body, Encoding.UTF8, "application/json") };
-            }
         }
 
         private static string B64(string json)
@@ -91,14 +67,13 @@ namespace WinRecovery.Tests.Engine
         [MemberData(nameof(RefusingAnswers))]
         public async Task EnsureActivated_IsFalseAndLeavesVaultLockedWhenServerRefuses(HttpStatusCode status, string body)
         {
-            var server = new RefusingServer(status, body);
+            var server = new Sdk.StubHandler((int)status, body);
             EngineConstantVault.Unlock(Array.Empty<string>());
             try
             {
-                Assert.False(await EngineActivationManager.EnsureActivatedAsync(ActivationUrl, new HttpClient(server)));
+                Assert.False(await EngineActivationManager.EnsureActivatedAsync(ActivationUrl, server.Client()));
                 Assert.False(EngineConstantVault.IsUnlocked);
-                Assert.Equal(1, server.Requests);
-                Assert.Contains("WINRECOVERY", server.RequestBody);
+                Assert.Contains("WINRECOVERY", Assert.Single(server.Calls).Body);
             }
             finally
             {
