@@ -131,7 +131,9 @@ namespace WinRecovery.Disk
 
         /// <summary>
         /// Only the start offset is checked against the map. A timeout or a thrown exception
-        /// records [offset, offset + count) and returns 0.
+        /// records [offset, offset + count) and returns 0. The read fills a buffer of its own,
+        /// copied to the caller's only when it finishes in time, so an abandoned read that
+        /// completes later cannot write into the caller's buffer.
         /// </summary>
         public static int ReadUnalignedWithTimeout(this Core.IBlockDevice device, long offset, byte[] buffer, int count, int timeoutMs = 2000, BadSectorMap map = null)
         {
@@ -139,8 +141,13 @@ namespace WinRecovery.Disk
 
             try
             {
-                Task<int> task = Task.Run(() => ReadUnaligned(device, offset, buffer, count));
-                if (task.Wait(timeoutMs)) return task.Result;
+                byte[] own = new byte[count];
+                Task<int> task = Task.Run(() => ReadUnaligned(device, offset, own, count));
+                if (task.Wait(timeoutMs))
+                {
+                    Buffer.BlockCopy(own, 0, buffer, 0, task.Result);
+                    return task.Result;
+                }
                 map?.AddBadRange(offset, count);
                 return 0;
             }

@@ -33,10 +33,20 @@ namespace WinRecovery.Disk
 
             long tmpSector;
             long tmpTotal;
-            NativeIO.QueryGeometry(handle, out tmpSector, out tmpTotal);
-            // Only 512 and 4096 are accepted. Any other reported size makes the constructor throw
-            // NotSupportedException.
-            SectorSize = ValidateSectorSize(tmpSector);
+            try
+            {
+                NativeIO.QueryGeometry(handle, out tmpSector, out tmpTotal);
+                // Only 512 and 4096 are accepted. Any other reported size makes the constructor
+                // throw NotSupportedException.
+                SectorSize = ValidateSectorSize(tmpSector);
+            }
+            catch
+            {
+                // The handle was opened for this device alone, so it is released before the
+                // constructor throws.
+                handle.Dispose();
+                throw;
+            }
             TotalBytes = tmpTotal;
         }
 

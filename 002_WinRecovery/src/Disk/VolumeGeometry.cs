@@ -202,9 +202,9 @@ namespace WinRecovery.Disk
             if (want <= 0) return 0;
 
             var ext = entry as IExtendedFileEntry;
-            // Sources are tried in this order: resident data, extents, raw offset, cluster. A
-            // non-null but empty ResidentData returns 0 without trying the others.
-            if (ext != null && ext.ResidentData != null)
+            // Sources are tried in this order: resident data, extents, raw offset, cluster. An
+            // empty ResidentData counts as none, so the other sources are tried.
+            if (ext != null && ext.ResidentData != null && ext.ResidentData.Length > 0)
             {
                 int n = Math.Min(want, ext.ResidentData.Length);
                 if (n > 0) Buffer.BlockCopy(ext.ResidentData, 0, buffer, 0, n);

@@ -285,7 +285,7 @@ namespace WinRecovery.FileSystems
                 // Several entries can share a first cluster, for example a deleted entry and a
                 // live one. Each cluster is scanned once, which also stops directory loops.
                 if (!visitedDirs.Add(dirCluster)) continue;
-                ScanClusterDirectory(dirCluster, dirCluster);
+                ScanClusterDirectory(dirCluster, dirCluster, entry.ContiguousLength);
             }
         }
 
@@ -311,13 +311,18 @@ namespace WinRecovery.FileSystems
         /// <summary>
         /// Belirli bir cluster'ın FAT chain'ini izleyip cluster bloklarındaki
         /// directory entry'lerini okur. Bir cluster bölgesi okunamazsa
-        /// tarama durur.
+        /// tarama durur. A directory stored with NoFatChain set has no FAT entries: a positive
+        /// <paramref name="contiguousLength"/> gives its clusters as the run that follows
+        /// <paramref name="dirCluster"/>.
         /// </summary>
-        private void ScanClusterDirectory(long dirCluster, long parentKey)
+        private void ScanClusterDirectory(long dirCluster, long parentKey, long contiguousLength = 0)
         {
             // Capping the walk at ClusterCount+2 links bounds the work when the FAT contains a
             // loop.
-            var chain = ReadClusterChain(dirCluster, checked((int)(_boot.ClusterCount + 2)));
+            var chain = contiguousLength > 0 ? new List<long>() : ReadClusterChain(dirCluster, checked((int)(_boot.ClusterCount + 2)));
+            // A contiguous run ends with its length or at the last cluster of the heap.
+            long lastCluster = Math.Min(dirCluster + (contiguousLength + _boot.ClusterSize - 1) / _boot.ClusterSize - 1, _boot.ClusterCount + 1);
+            for (long c = dirCluster; contiguousLength > 0 && c <= lastCluster; c++) chain.Add(c);
             if (chain.Count == 0) return;
 
             // Bulunan directory entry'leri ilgili cluster'larda tara.
@@ -419,8 +424,8 @@ namespace WinRecovery.FileSystems
                     firstCluster = rawFirstCluster > int.MaxValue ? 0 : (int)rawFirstCluster;
                     declaredLength = NtfsLe.I64(buf, streamByte + 24);
                     noFatChain = (generalFlags & 0x02) != 0;
-                    // Directories always follow the FAT, whatever their flag says.
-                    if (isDir) noFatChain = false;
+                    // A contiguous directory is read as one run of clusters, not through the FAT.
+                    if (isDir && noFatChain) entry.ContiguousLength = declaredLength;
 
                     // The larger of the two lengths is used, so bytes up to ValidDataLength are
                     // covered even when DataLength is smaller.
@@ -767,6 +772,7 @@ namespace WinRecovery.FileSystems
             public DateTimeOffset? Modified { get; set; }
             public DateTimeOffset? Accessed { get; set; }
             public List<DataExtent> Extents { get; set; }
+            public long ContiguousLength { get; set; }
         }
     }
 }

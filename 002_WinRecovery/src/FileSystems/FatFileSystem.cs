@@ -451,7 +451,8 @@ namespace WinRecovery.FileSystems
                 // Bytes map straight to chars with no code page, so bytes above 0x7F show as
                 // U+0080..U+00FF.
                 char ch = (char)buf[offsetBytes + i];
-                if (ch < 0x20) ch = '_'; // denetim karakteri
+                // A leading 0x05 stands for 0xE5 and is kept for the check below.
+                if (ch < 0x20 && (i > 0 || ch != 0x05)) ch = '_'; // denetim karakteri
                 raw[i] = ch;
             }
             // Silinmiş kayıtta ilk bayt 0xE5: '_' ile gösterilir.

@@ -90,6 +90,14 @@ namespace WinRecovery.FileSystems
             // capped at 2048 nodes.
             int maxNodesToScan = (int)Math.Min(_catalogSize / nodeSize, 2048L); // Bounded scan capacity
 
+            // The header node's third record is the node map: a clear bit marks a freed node,
+            // whose leaf records belong to deleted files. Without a readable header node, no node
+            // counts as freed.
+            byte[] headerNode = new byte[nodeSize];
+            bool haveMap = _device.ReadUnaligned(catalogByteOffset, headerNode, nodeSize) == nodeSize && (sbyte)headerNode[8] == 1;
+            int mapStart = haveMap ? ReadBigEndianUInt16(headerNode, nodeSize - 6) : 0;
+            int mapEnd = haveMap ? Math.Min(ReadBigEndianUInt16(headerNode, nodeSize - 8), nodeSize) : 0;
+
             for (int n = 0; n < maxNodesToScan; n++)
             {
                 // n × nodeSize stays within int: at most 2047 × 32768.
@@ -103,6 +111,7 @@ namespace WinRecovery.FileSystems
                 sbyte kind = (sbyte)nodeBuffer[8];
                 // Only leaf nodes hold catalog records; index, header and map nodes are skipped.
                 if (kind != -1) continue;
+                bool nodeFreed = mapStart + n / 8 < mapEnd && (headerNode[mapStart + n / 8] & (0x80 >> (n % 8))) == 0;
 
                 ushort numRecords = ReadBigEndianUInt16(nodeBuffer, 10);
                 // Caps the count from disk at one record per 16 bytes of node, e.g. 256 for a
@@ -151,9 +160,10 @@ namespace WinRecovery.FileSystems
 
                     if (dataForkLogicalBytes > 0 && extentStartBlock > 0)
                     {
-                        // In the deleted listing, every file record is marked deleted. In the live
-                        // listing, only a zero flags word marks it.
-                        bool isDeleted = !includeLive || fileFlags == 0;
+                        // A record in a freed node, or one with a zero flags word, is deleted. The
+                        // deleted listing holds only those.
+                        bool isDeleted = nodeFreed || fileFlags == 0;
+                        if (!includeLive && !isDeleted) continue;
                         // Records with no usable name still get a unique name from their file ID.
                         string finalName = !string.IsNullOrEmpty(decodedName) ? decodedName : $"hfs_file_{fileId}";
 

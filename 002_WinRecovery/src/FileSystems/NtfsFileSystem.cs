@@ -49,7 +49,7 @@ namespace WinRecovery.FileSystems
 
         // MFT kayıt bayrakları
         private const ushort FlagsInUse = 0x0001;
-        private const ushort FlagsDirectory = 0x0010;
+        private const ushort FlagsDirectory = 0x0002;
 
         // Standart-bilgi dosya öznitelik bayrakları
         private const uint DosFileAttrDirectory = 0x0010;
@@ -230,8 +230,10 @@ namespace WinRecovery.FileSystems
                 int read = _device.Read(readOffset, buffer, want);
                 if (read <= 0) break;
                 // Only whole records are counted. Because processed advances by got, the next read
-                // starts right after the last whole record.
+                // starts right after the last whole record; a read shorter than one record ends
+                // the scan.
                 int got = read / recLen;
+                if (got <= 0) break;
                 for (int r = 0; r < got; r++)
                 {
                     Array.Copy(buffer, r * recLen, one, 0, recLen);
@@ -336,7 +338,7 @@ namespace WinRecovery.FileSystems
                 long localProcessed = 0;
                 while (localProcessed < local && readOffset + recLen <= extentEnd)
                 {
-                    int want = (int)Math.Min(RecordsPerChunk, local - localProcessed) * recLen;
+                    int want = (int)Math.Min(chunkBytes / recLen, local - localProcessed) * recLen;
                     if (readOffset + want > extentEnd)
                         want = (int)((extentEnd - readOffset) / recLen) * recLen;
                     if (want <= 0) break;

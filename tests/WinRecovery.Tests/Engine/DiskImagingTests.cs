@@ -42,6 +42,17 @@ namespace WinRecovery.Tests.Engine
             public void Dispose() { }
         }
 
+        /// <summary>A device whose reads answer only after a delay, as a failing disk does.</summary>
+        private sealed class SlowDevice : IBlockDevice
+        {
+            public string DisplayName => "slow";
+            public long SectorSize => 512;
+            public long TotalBytes => 8192;
+            public bool IsReadOnly => true;
+            public int Read(long blockOffset, byte[] buffer, int count) { Thread.Sleep(300); buffer.AsSpan(0, count).Fill(0xFF); return count; }
+            public void Dispose() { }
+        }
+
         [Fact]
         public async Task CreateImage_CopiesDeviceAndReportsProgress()
         {
@@ -126,6 +137,18 @@ namespace WinRecovery.Tests.Engine
             int reads = device.Reads;
             Assert.Equal(0, device.ReadUnalignedWithTimeout(1500, buffer, 512, 2000, map));
             Assert.Equal(reads, device.Reads);
+        }
+
+        [Fact]
+        public void ReadUnalignedWithTimeout_AbandonedReadLeavesCallerBufferAlone()
+        {
+            var map = new BadSectorMap();
+            byte[] buffer = new byte[512];
+
+            Assert.Equal(0, new SlowDevice().ReadUnalignedWithTimeout(0, buffer, 512, 20, map));
+            Assert.True(map.IsBad(0));
+            Thread.Sleep(600);
+            Assert.Equal(new byte[512], buffer);
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using WinRecovery.Core;
 using WinRecovery.Disk;
 using WinRecovery.FileSystems;
@@ -74,6 +76,7 @@ namespace WinRecovery.Tests.Engine
         [InlineData("fat12.img.gz")]
         [InlineData("fat16.img.gz")]
         [InlineData("fat32.img.gz")]
+        [InlineData("hfsplus.img.gz")]
         public void EnumerateRoot_ListsLiveFile(string image)
         {
             using (RawImageDevice device = TestSupport.OpenImage(image))
@@ -82,6 +85,67 @@ namespace WinRecovery.Tests.Engine
                 IFileEntry live = Assert.Single(fs.Enumerate(fs.Root), e => string.Equals(e.Name, "live.txt", StringComparison.OrdinalIgnoreCase));
                 Assert.False(live.Deleted);
                 Assert.Equal(24, live.Size);
+                Assert.DoesNotContain(fs.EnumerateDeleted(), e => e.Name == live.Name);
+            }
+        }
+
+        [Fact]
+        public void ExFatContiguousDirectory_ListsEntriesPastItsFirstCluster()
+        {
+            // Root slots 12-14 get a directory "sub" stored with NoFatChain on the free clusters
+            // 1000-1001 (FAT entries 0): deleted slots fill the first, and the second holds a
+            // deleted set "deep.txt" over the data of lost-notes.txt (cluster 17).
+            string path;
+            using (RawImageDevice original = TestSupport.OpenImage("exfat.img.gz")) path = original.DisplayName;
+            byte[] img = File.ReadAllBytes(path);
+            const int RootDir = 0x6A00, SubDir = 0x81C00; // clusters 15 and 1000, 512 bytes each
+            void PutSet(int at, byte type, byte attributes, int cluster, int length, string name)
+            {
+                img[at] = type; img[at + 1] = 2; img[at + 4] = attributes;
+                img[at + 32] = (byte)(type & 0x80 | 0x40); img[at + 33] = 3; img[at + 35] = (byte)name.Length;
+                BitConverter.GetBytes((long)length).CopyTo(img, at + 40);
+                BitConverter.GetBytes(cluster).CopyTo(img, at + 52);
+                BitConverter.GetBytes((long)length).CopyTo(img, at + 56);
+                img[at + 64] = (byte)(type & 0x80 | 0x41);
+                Encoding.Unicode.GetBytes(name).CopyTo(img, at + 66);
+            }
+            PutSet(RootDir + 12 * 32, 0x85, 0x10, 1000, 1024, "sub");
+            for (int i = 0; i < 16; i++) img[SubDir + i * 32] = 0x41;
+            PutSet(SubDir + 512, 0x05, 0x20, 17, NotesText.Length, "deep.txt");
+            File.WriteAllBytes(path, img);
+
+            using (var device = new RawImageDevice(path))
+            using (IFileSystem fs = Detect(device))
+            {
+                IFileEntry deep = FindDeleted(fs, "deep.txt");
+                Assert.Equal("\\sub\\deep.txt", deep.Path);
+                byte[] read = new byte[NotesText.Length];
+                Assert.Equal(read.Length, VolumeGeometry.ReadEntryPrefix(device, deep, read, read.Length));
+                Assert.Equal(NotesText, Encoding.ASCII.GetString(read));
+            }
+        }
+
+        /// <summary>A device that answers every read with at most one 512-byte sector.</summary>
+        private sealed class ShortReadDevice : IBlockDevice
+        {
+            private readonly IBlockDevice _inner;
+            internal ShortReadDevice(IBlockDevice inner) { _inner = inner; }
+            public string DisplayName => _inner.DisplayName;
+            public long SectorSize => 512;
+            public long TotalBytes => _inner.TotalBytes;
+            public bool IsReadOnly => true;
+            public int Read(long blockOffset, byte[] buffer, int count) => _inner.Read(blockOffset, buffer, Math.Min(count, 512));
+            public void Dispose() { }
+        }
+
+        [Fact]
+        public void NtfsFallbackScan_EndsWhenReadsAreShorterThanARecord()
+        {
+            using (RawImageDevice image = TestSupport.OpenImage("ntfs.img.gz"))
+            using (var fs = new NtfsFileSystem(new ShortReadDevice(image)))
+            {
+                Task<int> scan = Task.Run(() => fs.EnumerateDeleted().Count());
+                Assert.True(scan.Wait(10000));
             }
         }
 
