@@ -92,9 +92,10 @@ namespace PELRALIX.Client.Sdk.Sponsor
                 catch (Exception) { }
             }
 
-            // When both sources fail, any file already at the target path is returned. The result
-            // is null only when no file exists.
-            return File.Exists(targetPath) ? targetPath : null;
+            // When both sources fail, a file already at the target path belongs to an earlier
+            // campaign or source, so it is removed and null is returned.
+            try { File.Delete(targetPath); } catch { }
+            return null;
         }
 
         /// <summary>

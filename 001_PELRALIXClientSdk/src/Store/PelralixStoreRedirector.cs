@@ -136,9 +136,9 @@ namespace PELRALIX.Client.Sdk.Store
 
             try
             {
-                // market links are rewritten to the Play web address so a desktop without a
-                // handler for that scheme opens them in the browser.
-                if (hedef.StartsWith("market://", StringComparison.OrdinalIgnoreCase))
+                // market details links are rewritten to the Play web address so a desktop without
+                // a handler for that scheme opens them in the browser.
+                if (hedef.StartsWith(GooglePlayMarketSemasi, StringComparison.OrdinalIgnoreCase))
                 {
                     var paketAdi = hedef.Substring(GooglePlayMarketSemasi.Length);
                     hedef = GooglePlayWebAdresi + paketAdi;

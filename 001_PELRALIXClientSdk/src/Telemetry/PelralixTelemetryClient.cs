@@ -99,9 +99,12 @@ namespace PELRALIX.Client.Sdk.Telemetry
                 // A thrown object that is not an Exception is not reported.
                 if (e.ExceptionObject is Exception ex)
                 {
-                    // IsTerminating travels only as the extra JSON. The send runs in the
-                    // background and is not awaited here.
-                    HataGonderCore(ex, "AppDomain-Unhandled", e.IsTerminating);
+                    // IsTerminating travels as the extra JSON. The process exits once this
+                    // handler returns, so a terminating error waits for its send, within the
+                    // client's 10-second timeout. A UI error that no handler marks handled ends
+                    // up here too.
+                    Task send = HataGonderCore(ex, "AppDomain-Unhandled", e.IsTerminating);
+                    if (e.IsTerminating) send.Wait();
                 }
             }
             catch { }
@@ -137,11 +140,11 @@ namespace PELRALIX.Client.Sdk.Telemetry
             }
         }
 
-        private static void HataGonderCore(Exception ex, string modulAdi, bool isTerminating)
+        private static Task HataGonderCore(Exception ex, string modulAdi, bool isTerminating)
         {
-            // This runs on the thread pool so the failing thread does not wait on network I/O. The
-            // task is discarded and never awaited.
-            _ = Task.Run(async () =>
+            // This runs on the thread pool so the failing thread does not wait on network I/O.
+            // Only the app-domain handler waits for the returned task.
+            return Task.Run(async () =>
             {
                 await HataBildirAsync(ex, modulAdi, isTerminating ? "{\"isTerminating\":true}" : "{\"isTerminating\":false}");
             });

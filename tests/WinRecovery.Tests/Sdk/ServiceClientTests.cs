@@ -86,6 +86,13 @@ namespace WinRecovery.Tests.Sdk
             Assert.Equal(("K1", fresh.YerelGorselYolu), (cached.KampanyaId, cached.YerelGorselYolu));
             Assert.Null(await offline.GetirAktifSponsorAsync(app, proLisansMi: true));
 
+            // A new campaign with portrait media only keeps no landscape image of the old one.
+            var portraitOnly = new PelralixSponsorClient("http://api.test", new StubHandler(200, "{\"aktifKampanyaVarMi\":true,\"kampanyaId\":\"K3\",\"mobilDikeyGorselBase64\":\"Bgc=\"}").Client());
+            var next = await portraitOnly.GetirAktifSponsorAsync(app);
+            Assert.Null(next.YerelGorselYolu);
+            Assert.False(File.Exists(fresh.YerelGorselYolu));
+            Assert.Equal(new byte[] { 6, 7 }, File.ReadAllBytes(next.YerelMobilDikeyGorselYolu));
+
             // An active flag without any media counts as no campaign and clears the cache.
             var noMedia = new PelralixSponsorClient("http://api.test", new StubHandler(200, "{\"aktifKampanyaVarMi\":true,\"kampanyaId\":\"K2\"}").Client());
             Assert.Null(await noMedia.GetirAktifSponsorAsync(app));

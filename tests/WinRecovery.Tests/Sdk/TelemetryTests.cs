@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
 using System.Threading.Tasks;
 using PELRALIX.Client.Sdk.Hardware;
@@ -30,6 +31,12 @@ namespace WinRecovery.Tests.Sdk
                 Assert.Equal(("System.InvalidOperationException", "Modul", "{\"k\":1}"), (Key(hata, "hataTuru"), Key(hata, "modulAdi"), Key(hata, "ekBilgiJson")));
                 Assert.StartsWith("IOException: ic", Key(hata, "icHata"));
                 Assert.Equal(PelralixHwidProvider.GetHwid(), Key(hata, "hwid"));
+
+                // The process ends when the app-domain handler returns, so a terminating error's
+                // report has reached the server by then.
+                typeof(PelralixTelemetryClient).GetMethod("OnAppDomainUnhandledException", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { null, new UnhandledExceptionEventArgs(new InvalidOperationException("sonlandi"), true) });
+                Assert.Contains(server.Requests, r => r.Body.Contains("sonlandi") && r.Body.Contains("AppDomain-Unhandled"));
 
                 var kurulum = server.Requests.Single(r => r.Path == "/api/v1/telemetri/kurulum-bildir");
                 Assert.Equal("POST", kurulum.Method);
