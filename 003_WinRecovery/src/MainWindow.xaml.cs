@@ -36,6 +36,8 @@ namespace WinRecovery
         private readonly System.Collections.ObjectModel.ObservableCollection<string> _driveOptions = new();
         private readonly bool _initializing;
         private IBlockDevice? _currentDevice;
+        /// <summary>The image file behind each "[İmaj]" entry, so a scan opens the image its entry names.</summary>
+        private readonly Dictionary<string, string> _imagePaths = new();
         private string _scannedDriveLabel = "Bilinmeyen";
         private string _detectedFsName = "Bilinmeyen";
         private CancellationTokenSource? _scanCts;
@@ -405,6 +407,7 @@ namespace WinRecovery
             if (isImageFile)
             {
                 driveLetter = "İmaj Dosyası";
+                path = _imagePaths[selectedDevice];
             }
             else if (selectedDevice.Length >= 2 && selectedDevice[1] == ':')
             {
@@ -442,15 +445,16 @@ namespace WinRecovery
             ScanProgressBar.IsIndeterminate = true;
             StatusText.Text = $"{driveLetter} taranıyor, lütfen bekleyin...";
             _items.Clear();
+            bool imageFirst = false;
 
             try
             {
-                // An image scan reuses the device opened by LoadImageDeviceInternal. A drive scan
-                // first disposes any previous device, including a loaded image, and then opens the
-                // volume itself.
-                IBlockDevice? openedDevice = isImageFile ? _currentDevice : null;
+                // An image scan reuses the device opened by LoadImageDeviceInternal while that
+                // image is still the open device. Otherwise any previous device, including another
+                // loaded image, is disposed first, and the image or volume is opened itself.
+                IBlockDevice? openedDevice = isImageFile && _currentDevice?.DisplayName == path ? _currentDevice : null;
 
-                if (!isImageFile && _currentDevice != null)
+                if (openedDevice == null && _currentDevice != null)
                 {
                     _currentDevice.Dispose();
                     _currentDevice = null;
@@ -465,7 +469,7 @@ namespace WinRecovery
                 {
                     try
                     {
-                        deviceToUse = new VolumeDevice(path!);
+                        deviceToUse = isImageFile ? new RawImageDevice(path!) : new VolumeDevice(path!);
                     }
                     catch (System.ComponentModel.Win32Exception winEx)
                     {
@@ -491,10 +495,10 @@ namespace WinRecovery
 
                     if (confirm == true)
                     {
-                        // The scan returns here and lets the imaging flow take over. The finally
-                        // block below re-enables the scan buttons before imaging disables them
-                        // again.
-                        OnCreateDiskImageClicked(this, null!);
+                        // The scan returns here and lets the imaging flow take over at the end of
+                        // the finally block below, after the scan buttons are restored, so imaging
+                        // keeps them disabled while it runs.
+                        imageFirst = true;
                         return;
                     }
                 }
@@ -825,6 +829,7 @@ namespace WinRecovery
                 RecoverAllButton.IsEnabled = true;
                 ScanProgressBar.IsIndeterminate = false;
                 _pauseEvent.Set(); // Duraklatma durumunu temizle
+                if (imageFirst) OnCreateDiskImageClicked(this, null!);
             }
         }
 
@@ -1090,10 +1095,14 @@ namespace WinRecovery
             try
             {
                 // The previous device is disposed first, since only one device is held at a time.
+                // Listed results read from it can no longer be previewed or recovered, so they go
+                // too.
                 if (_currentDevice != null)
                 {
+                    IBlockDevice closed = _currentDevice;
                     _currentDevice.Dispose();
                     _currentDevice = null;
+                    for (int i = _items.Count - 1; i >= 0; i--) if (_items[i].Device == closed) _items.RemoveAt(i);
                 }
 
                 var imgDevice = new RawImageDevice(imagePath);
@@ -1109,6 +1118,7 @@ namespace WinRecovery
                     // entry instead of adding a duplicate.
                     if (_driveOptions[i]?.StartsWith($"[İmaj] {System.IO.Path.GetFileName(imagePath)}") == true)
                     {
+                        _imagePaths[_driveOptions[i]] = imagePath;
                         DriveComboBox.SelectedIndex = i;
                         exists = true;
                         break;
@@ -1119,6 +1129,7 @@ namespace WinRecovery
                 {
                     // The image entry is placed first and selected so that the next scan uses it.
                     // PopulateDrives clears it again.
+                    _imagePaths[imageItemLabel] = imagePath;
                     _driveOptions.Insert(0, imageItemLabel);
                     DriveComboBox.SelectedIndex = 0;
                 }
@@ -1457,6 +1468,8 @@ namespace WinRecovery
                 var textTask = isTextExt ? Task.Run(() => TextPreviewEngine.GenerateTextPreview(item.Entry, device)) : Task.FromResult<TextPreviewResult?>(null);
 
                 await Task.WhenAll(hexTask, imageTask, textTask);
+                // A later selection has started its own preview, so this one is dropped.
+                if (ResultsGrid.SelectedItem != item) return;
 
                 // WhenAll has already completed all three tasks, so these awaits only unwrap the
                 // results.
@@ -1563,6 +1576,7 @@ namespace WinRecovery
             }
             catch (Exception ex)
             {
+                if (ResultsGrid.SelectedItem != item) return;
                 HexPreviewTextBox.Text = $"Onizleme hatasi: {ex.Message}";
                 TextPreviewTextBox.Text = $"Onizleme hatasi: {ex.Message}";
                 PreviewImageView.Source = null;
