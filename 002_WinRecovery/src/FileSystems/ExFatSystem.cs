@@ -317,12 +317,20 @@ namespace WinRecovery.FileSystems
         /// </summary>
         private void ScanClusterDirectory(long dirCluster, long parentKey, long contiguousLength = 0)
         {
-            // Capping the walk at ClusterCount+2 links bounds the work when the FAT contains a
-            // loop.
-            var chain = contiguousLength > 0 ? new List<long>() : ReadClusterChain(dirCluster, checked((int)(_boot.ClusterCount + 2)));
-            // A contiguous run ends with its length or at the last cluster of the heap.
-            long lastCluster = Math.Min(dirCluster + (contiguousLength + _boot.ClusterSize - 1) / _boot.ClusterSize - 1, _boot.ClusterCount + 1);
-            for (long c = dirCluster; contiguousLength > 0 && c <= lastCluster; c++) chain.Add(c);
+            List<long> chain;
+            if (contiguousLength > 0)
+            {
+                // A contiguous run ends with its length or at the last cluster of the heap.
+                chain = new List<long>();
+                long lastCluster = Math.Min(dirCluster + (contiguousLength + _boot.ClusterSize - 1) / _boot.ClusterSize - 1, _boot.ClusterCount + 1);
+                for (long c = dirCluster; c <= lastCluster; c++) chain.Add(c);
+            }
+            else
+            {
+                // Capping the walk at ClusterCount+2 links bounds the work when the FAT contains a
+                // loop.
+                chain = ReadClusterChain(dirCluster, checked((int)(_boot.ClusterCount + 2)));
+            }
             if (chain.Count == 0) return;
 
             // Bulunan directory entry'leri ilgili cluster'larda tara.

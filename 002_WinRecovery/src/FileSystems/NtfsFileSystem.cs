@@ -228,12 +228,11 @@ namespace WinRecovery.FileSystems
                     if (want <= 0) break;
                 }
                 int read = _device.Read(readOffset, buffer, want);
-                if (read <= 0) break;
+                // A read shorter than one record ends the scan.
+                if (read < recLen) break;
                 // Only whole records are counted. Because processed advances by got, the next read
-                // starts right after the last whole record; a read shorter than one record ends
-                // the scan.
+                // starts right after the last whole record.
                 int got = read / recLen;
-                if (got <= 0) break;
                 for (int r = 0; r < got; r++)
                 {
                     Array.Copy(buffer, r * recLen, one, 0, recLen);
