@@ -118,8 +118,8 @@ namespace PELRALIX.Client.Sdk.Sponsor
             {
                 try
                 {
-                    string encryptedText = File.ReadAllText(cachePath);
-                    cachedData = PelralixTokenStorage.DeserializeObject<PelralixSponsorData>(encryptedText);
+                    string cachedJson = File.ReadAllText(cachePath);
+                    cachedData = PelralixTokenStorage.DeserializeObject<PelralixSponsorData>(cachedJson);
                     if (cachedData != null)
                     {
                         if (File.Exists(localImgPath)) { cachedData.YerelGorselYolu = localImgPath; }
@@ -192,8 +192,8 @@ namespace PELRALIX.Client.Sdk.Sponsor
 
                                 // The cache is written after the media sync, so it stores the
                                 // local paths set above.
-                                string cryptedNew = PelralixTokenStorage.SerializeObject<PelralixSponsorData>(freshData);
-                                File.WriteAllText(cachePath, cryptedNew);
+                                string freshJson = PelralixTokenStorage.SerializeObject<PelralixSponsorData>(freshData);
+                                File.WriteAllText(cachePath, freshJson);
                                 return freshData;
                             }
                             else
