@@ -154,9 +154,9 @@ namespace PELRALIX.Client.Sdk.Sponsor
                                 freshData.SonSenkronizasyonUtc = DateTime.UtcNow;
                                 // The landscape image is fetched again when there is no cached
                                 // baseline, the campaign id or either landscape source changed, or
-                                // the file is gone. Otherwise the file on disk is reused. Ids are
-                                // compared through ToString, so two null ids count as equal.
-                                bool mustDownload16x9 = (cachedData == null || !string.Equals(cachedData.KampanyaId?.ToString(), freshData.KampanyaId?.ToString(), StringComparison.Ordinal) ||
+                                // the file is gone. Otherwise the file on disk is reused. Two null
+                                // ids count as equal.
+                                bool mustDownload16x9 = (cachedData == null || !string.Equals(cachedData.KampanyaId, freshData.KampanyaId, StringComparison.Ordinal) ||
                                                          !string.Equals(cachedData.MedyaUrl, freshData.MedyaUrl, StringComparison.Ordinal) || !string.Equals(cachedData.GorselBase64, freshData.GorselBase64, StringComparison.Ordinal) || !File.Exists(localImgPath));
 
                                 if (mustDownload16x9)
@@ -168,7 +168,7 @@ namespace PELRALIX.Client.Sdk.Sponsor
                                     freshData.YerelGorselYolu = localImgPath;
                                 }
 
-                                bool mustDownload9x16 = (cachedData == null || !string.Equals(cachedData.KampanyaId?.ToString(), freshData.KampanyaId?.ToString(), StringComparison.Ordinal) || !string.Equals(cachedData.MobilDikeyMedyaUrl, freshData.MobilDikeyMedyaUrl, StringComparison.Ordinal) ||
+                                bool mustDownload9x16 = (cachedData == null || !string.Equals(cachedData.KampanyaId, freshData.KampanyaId, StringComparison.Ordinal) || !string.Equals(cachedData.MobilDikeyMedyaUrl, freshData.MobilDikeyMedyaUrl, StringComparison.Ordinal) ||
                                                          !string.Equals(cachedData.MobilDikeyGorselBase64, freshData.MobilDikeyGorselBase64, StringComparison.Ordinal) || !File.Exists(localPortraitPath));
 
                                 // Portrait media is optional. When the new campaign has none, an
