@@ -63,11 +63,11 @@ namespace PELRALIX.Client.Sdk.Telemetry
 
 #if WINDOWS
             // WPF UI Dispatcher üzerindeki hataları yakala
-            if (System.Windows.Application.Current != null)
+            if (Application.Current != null)
             {
                 // This is attached only when a WPF Application already exists. Starting before it
                 // is created leaves UI-thread errors uncaught on this path.
-                System.Windows.Application.Current.DispatcherUnhandledException += OnDispatcherUnhandledException;
+                Application.Current.DispatcherUnhandledException += OnDispatcherUnhandledException;
             }
 #endif
 
@@ -270,7 +270,7 @@ namespace PELRALIX.Client.Sdk.Telemetry
                 // The first interface that is up and is neither loopback nor tunnel wins, in the
                 // order the OS lists them. The result can therefore change as adapters change
                 // state.
-                var iface = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                var iface = NetworkInterface.GetAllNetworkInterfaces()
                     .FirstOrDefault(n => n.OperationalStatus == OperationalStatus.Up &&
                                          n.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
                                          n.NetworkInterfaceType != NetworkInterfaceType.Tunnel);
