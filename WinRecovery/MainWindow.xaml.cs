@@ -793,7 +793,7 @@ namespace WinRecovery
                         }
                         finally
                         {
-                            ((IDisposable)carver).Dispose();
+                            carver.Dispose();
                         }
                     }
 
