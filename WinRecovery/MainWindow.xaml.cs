@@ -688,8 +688,8 @@ namespace WinRecovery
 
                                     foreach (var hit in hits)
                                     {
-                                        long hash = ((long)hit.SigId << 48) ^ hit.Offset;
-                                        if (seenHits.Add(hash))
+                                        long hitKey = ((long)hit.SigId << 48) ^ hit.Offset;
+                                        if (seenHits.Add(hitKey))
                                         {
                                             if (targetCategory != FileCategory.All && !FileCategoryHelper.MatchesSigId(hit.SigId, targetCategory))
                                             {
