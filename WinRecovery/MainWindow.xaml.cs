@@ -1199,10 +1199,10 @@ namespace WinRecovery
             }
 
             string targetDir = dialog.SelectedPath;
-            string outputHeader = $"WinRecoveryPro_{DateTime.Now:yyyyMMdd}";
+            string dayFolderName = $"WinRecoveryPro_{DateTime.Now:yyyyMMdd}";
             // All output goes into a per-day subfolder, so several runs on the same day write into
             // the same folder.
-            targetDir = System.IO.Path.Combine(targetDir, outputHeader);
+            targetDir = System.IO.Path.Combine(targetDir, dayFolderName);
 
             if (!System.IO.Directory.Exists(targetDir))
             {
