@@ -539,7 +539,7 @@ namespace WinRecovery
                     {
                         using (fs)
                         {
-                            foreach (var fileObj in fs.EnumerateDeleted())
+                            foreach (var entry in fs.EnumerateDeleted())
                             {
                                 // The wait comes before the cancel check. OnCancelScanClicked sets
                                 // the event, so a paused worker wakes up and then sees the
@@ -548,17 +548,17 @@ namespace WinRecovery
                                 if (_scanCts.IsCancellationRequested) break;
 
                                 // Tür filtresi
-                                if (targetCategory != FileCategory.All && !FileCategoryHelper.MatchesCategory(fileObj.Name, targetCategory))
+                                if (targetCategory != FileCategory.All && !FileCategoryHelper.MatchesCategory(entry.Name, targetCategory))
                                 {
                                     continue;
                                 }
 
-                                RecoveryPriority recPrio = fileObj.Recovery;
+                                RecoveryPriority recPrio = entry.Recovery;
                                 
                                 // Kürek Atlayıcı: 0x00 dolu veriyi en baştan çöptür diye atlamak yerine sarı/kırmızı olarak gösterelim
-                                if (fileObj.Deleted && recPrio == RecoveryPriority.Impossible && fileObj.Size > 0 && (fileObj as IExtendedFileEntry)?.ResidentData == null)
+                                if (entry.Deleted && recPrio == RecoveryPriority.Impossible && entry.Size > 0 && (entry as IExtendedFileEntry)?.ResidentData == null)
                                 {
-                                    double zeroRatio = VolumeGeometry.GetZeroFilledRatio(deviceToUse, fileObj);
+                                    double zeroRatio = VolumeGeometry.GetZeroFilledRatio(deviceToUse, entry);
                                     if (zeroRatio >= 0.99)
                                     {
                                         recPrio = RecoveryPriority.Likely; // "B" Sınıfı: Adli İmaj (Kırmızı)
@@ -572,12 +572,12 @@ namespace WinRecovery
                                 foundCount++;
                                 var item = new RecoverableItem
                                 {
-                                    Entry = fileObj,
+                                    Entry = entry,
                                     Device = deviceToUse,
-                                    Name = fileObj.Name,
-                                    Size = FormatSize(fileObj.Size),
+                                    Name = entry.Name,
+                                    Size = FormatSize(entry.Size),
                                     Recovery = recPrio.ToString(),
-                                    Path = fileObj.Path
+                                    Path = entry.Path
                                 };
                                 
                                 // _items is bound to the grid, so it is only changed on the UI
