@@ -609,11 +609,10 @@ namespace WinRecovery
 
                         try
                         {
-                            long totalSize = deviceToUse.TotalBytes;
+                            long total = deviceToUse.TotalBytes;
                             int readChunkSize = 4 * 1024 * 1024;
                             byte[] carvingBuf = new byte[readChunkSize];
                             long processed = 0;
-                            long total = totalSize;
 
                             // The zero-block shortcut is only taken when the native carver was
                             // created, because IsZeroBlock belongs to NativeCarver.
@@ -702,10 +701,10 @@ namespace WinRecovery
 
                                             sigById.TryGetValue(hit.SigId, out var carveSig);
                                             long deterministicSize = carveSig != null
-                                                ? ManagedCarver.ResolveSizeFromDevice(deviceToUse, totalSize, hit, carveSig, chunkData, processed)
+                                                ? ManagedCarver.ResolveSizeFromDevice(deviceToUse, total, hit, carveSig, chunkData, processed)
                                                 : -1L;
                                             long maxSizeDefault = carveSig != null && carveSig.MaxSizeMB > 0 ? carveSig.MaxSizeMB * 1024L * 1024L : 10 * 1024L * 1024L;
-                                            long remainingInVolume = Math.Max(0L, totalSize - hit.Offset);
+                                            long remainingInVolume = Math.Max(0L, total - hit.Offset);
                                             // A size read from the file's own structure wins;
                                             // otherwise the signature's MaxSizeMB is used, or 10
                                             // MiB when that is unset. Either way the size is
