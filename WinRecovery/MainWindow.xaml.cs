@@ -777,7 +777,7 @@ namespace WinRecovery
                                     // chunk. With a full 4 MiB read the window moves forward
                                     // 4,194,304 - 65,536 = 4,128,768 bytes. Math.Max(1, …) keeps
                                     // the loop moving when a read returns 64 KiB or less.
-                                    processed += Math.Max(1, read - (65536));
+                                    processed += Math.Max(1, read - 65536);
                                 }
 
                                 // Inside the loop processed < total, so total is positive here and
