@@ -62,7 +62,7 @@ namespace WinRecovery
             // Selection handlers do not apply and save the theme and language that are only being
             // restored here.
             _initializing = true;
-            string savedLang = WinRecovery.Resources.LanguageService.Instance.CurrentLanguage;
+            string savedLang = LanguageService.Instance.CurrentLanguage;
             // If the saved language is not in Languages, no item is selected.
             for (int i = 0; i < Languages.Count; i++)
             {
@@ -240,18 +240,18 @@ namespace WinRecovery
 
             if (LanguageComboBox.SelectedItem is LanguageOption option)
             {
-                WinRecovery.Resources.LanguageService.Instance.Apply(option.Code);
-                WinRecovery.Resources.AppConfigStore.SetDil(option.Code);
+                LanguageService.Instance.Apply(option.Code);
+                AppConfigStore.SetDil(option.Code);
                 UpdateLanguageTexts();
             }
         }
 
         private void UpdateLanguageTexts()
         {
-            FileMenu.Header = WinRecovery.Resources.LanguageService.Instance.GetString("File.Menu");
-            HelpMenu.Header = WinRecovery.Resources.LanguageService.Instance.GetString("Help.Menu");
+            FileMenu.Header = LanguageService.Instance.GetString("File.Menu");
+            HelpMenu.Header = LanguageService.Instance.GetString("Help.Menu");
             
-            string lang = WinRecovery.Resources.LanguageService.Instance.CurrentLanguage;
+            string lang = LanguageService.Instance.CurrentLanguage;
             // Basit çeviri haritası sadece menüler ve tema/dil çalışsın diye eksik XAML anahtarlarını manuel geçiyoruz
             if (string.Equals(lang, "en", StringComparison.OrdinalIgnoreCase))
                 ThemeLabel.Text = "Theme:";
@@ -260,12 +260,12 @@ namespace WinRecovery
             else
                 ThemeLabel.Text = "Tema:";
 
-            LanguageLabel.Text = WinRecovery.Resources.LanguageService.Instance.GetString("Language.Label");
-            ScanButton.Content = WinRecovery.Resources.LanguageService.Instance.GetString("Scan.Start");
-            ScanButton.ToolTip = WinRecovery.Resources.LanguageService.Instance.GetString("Scan.ToolTip");
-            RecoverButton.Content = WinRecovery.Resources.LanguageService.Instance.GetString("Recover.Start");
-            RecoverButton.ToolTip = WinRecovery.Resources.LanguageService.Instance.GetString("Recover.ToolTip");
-            StatusText.Text = WinRecovery.Resources.LanguageService.Instance.GetString("Status.Text");
+            LanguageLabel.Text = LanguageService.Instance.GetString("Language.Label");
+            ScanButton.Content = LanguageService.Instance.GetString("Scan.Start");
+            ScanButton.ToolTip = LanguageService.Instance.GetString("Scan.ToolTip");
+            RecoverButton.Content = LanguageService.Instance.GetString("Recover.Start");
+            RecoverButton.ToolTip = LanguageService.Instance.GetString("Recover.ToolTip");
+            StatusText.Text = LanguageService.Instance.GetString("Status.Text");
         }
 
         /// <summary>
@@ -471,7 +471,7 @@ namespace WinRecovery
                     {
                         deviceToUse = isImageFile ? new RawImageDevice(path!) : new VolumeDevice(path!);
                     }
-                    catch (System.ComponentModel.Win32Exception winEx)
+                    catch (Win32Exception winEx)
                     {
                         await ShowModernDialogAsync("Yönetici İzni Gerekli",
                             $"Sürücüye erişim engellendi!\n\nFiziksel veya mantıksal sürücüleri doğrudan okumak için uygulamayı " +
@@ -1033,7 +1033,7 @@ namespace WinRecovery
                 ImageCreationResult result;
                 try
                 {
-                    var badMap = new WinRecovery.Disk.BadSectorMap();
+                    var badMap = new BadSectorMap();
                     result = await ForensicDiskImager.CreateImageAsync(sourceDevice, dlg.FileName, badMap, progress, _scanCts.Token);
                 }
                 finally
