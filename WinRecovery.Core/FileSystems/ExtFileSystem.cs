@@ -130,12 +130,12 @@ namespace WinRecovery.FileSystems
                     uint sizeHi = isFile ? BitConverter.ToUInt32(inodeBuf, 108) : 0;
                     long fileSize = sizeLo | (((long)sizeHi) << 32);
 
-                    uint linksCount = BitConverter.ToUInt32(inodeBuf, 20);
-                    ushort mtimeLo = BitConverter.ToUInt16(inodeBuf, 26);
+                    uint deletionTime = BitConverter.ToUInt32(inodeBuf, 20);
+                    ushort linksCount = BitConverter.ToUInt16(inodeBuf, 26);
                     uint flags = BitConverter.ToUInt32(inodeBuf, 32);
 
                     // Silinmiş sayılır: ofset 20 (dtime) ≠ 0 veya ofset 26 (links_count) = 0
-                    if (!(linksCount > 0 || mtimeLo == 0) || fileSize <= 0) continue;
+                    if (!(deletionTime > 0 || linksCount == 0) || fileSize <= 0) continue;
 
                     // Block allocation (Ext4: Extents tree @ block[0] | gelenekse doğrudan array block[0..11])
                     List<DataExtent> blocks = ParseInodeExtents(inodeBuf, flags, fileSize, out long firstDataBlock);
