@@ -163,14 +163,14 @@ namespace WinRecovery.FileSystems
         {
             firstDataBlock = 0;
             List<DataExtent> extents = new List<DataExtent>();
-            ushort depth = BitConverter.ToUInt16(inodeBuf, 40); // extent magic
+            ushort headerMagic = BitConverter.ToUInt16(inodeBuf, 40); // extent magic
 
             // The extent path runs only when the header magic is present at offset 40; with the
             // flag alone, the bytes are read as direct block pointers below.
-            bool isExtentTree = ((flags & Ext4ExtentsFlag) != 0) || depth == Ext4ExtentMagic;
-            bool depthZero = depth == Ext4ExtentMagic;
+            bool isExtentTree = ((flags & Ext4ExtentsFlag) != 0) || headerMagic == Ext4ExtentMagic;
+            bool hasExtentHeader = headerMagic == Ext4ExtentMagic;
 
-            if (isExtentTree && depthZero)
+            if (isExtentTree && hasExtentHeader)
             {
                 ushort numEntries = BitConverter.ToUInt16(inodeBuf, 42);
                 ushort depthLevels = BitConverter.ToUInt16(inodeBuf, 46);
@@ -185,16 +185,16 @@ namespace WinRecovery.FileSystems
                         // Extent entries follow the 12-byte header at i_block (offset 40). Each
                         // entry holds the length at +4, the high 16 bits of the start at +6 and
                         // the low 32 bits at +8.
-                        int oft = 52 + i * 12; // hdr: magic(2) + entries(2) + max(2) + depth(2) + gen(4) = 12; ardından 12 byte extent
-                        ushort blockCount = BitConverter.ToUInt16(inodeBuf, oft + 4);
+                        int entryOffset = 52 + i * 12; // hdr: magic(2) + entries(2) + max(2) + depth(2) + gen(4) = 12; ardından 12 byte extent
+                        ushort blockCount = BitConverter.ToUInt16(inodeBuf, entryOffset + 4);
                         // A length above 32768 marks an unwritten extent whose real length is the
                         // excess, so 32770 means 2 unwritten blocks. Exactly 32768 counts as 32768
                         // written blocks.
                         bool isUnwritten = blockCount > 32768;
                         int realCount = isUnwritten ? blockCount - 32768 : blockCount;
                         if (realCount <= 0) continue;
-                        ushort startHi = BitConverter.ToUInt16(inodeBuf, oft + 6);
-                        uint startLo = BitConverter.ToUInt32(inodeBuf, oft + 8);
+                        ushort startHi = BitConverter.ToUInt16(inodeBuf, entryOffset + 6);
+                        uint startLo = BitConverter.ToUInt32(inodeBuf, entryOffset + 8);
                         long physBlock = ((long)startHi << 32) | startLo;
                         if (physBlock <= 0) continue;
 
