@@ -312,10 +312,10 @@ namespace WinRecovery.FileSystems
             long rootDirSectors = (rootEntryCount * 32 + bytesPerSector - 1) / bytesPerSector;
             // This is the first sector of the data area: reserved sectors, then every FAT copy,
             // then the fixed root directory.
-            long dataSectors = reserved + (numFats * fatSectorCount) + rootDirSectors;
+            long dataStartSector = reserved + (numFats * fatSectorCount) + rootDirSectors;
 
-            if (dataSectors >= actualTotalSectors) return null;
-            long totalClusters = (actualTotalSectors - dataSectors) / sectorsPerCluster;
+            if (dataStartSector >= actualTotalSectors) return null;
+            long totalClusters = (actualTotalSectors - dataStartSector) / sectorsPerCluster;
             if (totalClusters <= 0) return null;
 
             FatType type;
@@ -346,7 +346,7 @@ namespace WinRecovery.FileSystems
                 FatSectorCount = fatSectorCount,
                 RootDirCluster = type == FatType.Fat32 ? rootCluster32 : -1,
                 Type = type,
-                DataStartSector = dataSectors,
+                DataStartSector = dataStartSector,
                 TotalClusters = totalClusters
             };
         }
