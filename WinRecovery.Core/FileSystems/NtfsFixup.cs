@@ -36,11 +36,11 @@ namespace WinRecovery.FileSystems
             // earlier sectors have already been rewritten.
             for (int i = 1; i < arraySize; i++)
             {
-                int sectorTail = arrayOffset + i*2;
-                int offset = i*sectorSize - 2;
-                if (offset < 0 || offset + 2 > recordLength) return false;
-                if (NtfsLe.U16(record, offset) != signature) return false;
-                NtfsLe.W16(record, offset, NtfsLe.U16(record, sectorTail));
+                int slotOffset = arrayOffset + i*2;
+                int tailOffset = i*sectorSize - 2;
+                if (tailOffset < 0 || tailOffset + 2 > recordLength) return false;
+                if (NtfsLe.U16(record, tailOffset) != signature) return false;
+                NtfsLe.W16(record, tailOffset, NtfsLe.U16(record, slotOffset));
             }
             return true;
         }
