@@ -407,7 +407,7 @@ namespace WinRecovery.FileSystems
             };
 
             int streamByte = o + 32;
-            int streamEntryCount = 0;
+            int nameLength = 0;
             bool noFatChain = false;
             long declaredLength = 0L;
             int firstCluster = 0;
@@ -424,7 +424,7 @@ namespace WinRecovery.FileSystems
                 {
                     haveStreamExt = true;
                     byte generalFlags = buf[streamByte + 1];
-                    streamEntryCount = buf[streamByte + 3];
+                    nameLength = buf[streamByte + 3];
                     long validDataLength = NtfsLe.I64(buf, streamByte + 8);
                     long rawFirstCluster = NtfsLe.U32(buf, streamByte + 20);
                     // A first cluster above int.MaxValue is passed on as 0, meaning no data, while
@@ -446,12 +446,12 @@ namespace WinRecovery.FileSystems
 
             // Byte 3 of the stream extension is used as the name length in characters. A zero
             // value, or no stream extension at all, drops the entry.
-            if (streamEntryCount <= 0 || streamEntryCount > 255) return null;
+            if (nameLength <= 0 || nameLength > 255) return null;
 
             // Each name slot holds 15 UTF-16 characters, so a 16-character name needs (16+14)/15 =
             // 2 slots.
-            int nameEntryCount = (streamEntryCount + 14) / 15;
-            string name = DecodeNameEntrySet(buf, streamByte + 32, nameEntryCount, streamEntryCount);
+            int nameEntryCount = (nameLength + 14) / 15;
+            string name = DecodeNameEntrySet(buf, streamByte + 32, nameEntryCount, nameLength);
             // Entries whose name slots are missing or unreadable are dropped.
             if (string.IsNullOrEmpty(name)) return null;
             entry.Name = name;
