@@ -283,8 +283,8 @@ namespace WinRecovery.FileSystems
             {
                 // The record is wrapped as an entry so the shared prefix reader follows its
                 // extents. The path is only a label.
-                Core.IFileEntry surro = ToFileEntry(bitmapRecord, "\\$Bitmap");
-                filled = Disk.VolumeGeometry.ReadEntryPrefix(_device, surro, bytes, maxBytes);
+                Core.IFileEntry bitmapEntry = ToFileEntry(bitmapRecord, "\\$Bitmap");
+                filled = Disk.VolumeGeometry.ReadEntryPrefix(_device, bitmapEntry, bytes, maxBytes);
             }
 
             if (filled > 0)
@@ -413,11 +413,11 @@ namespace WinRecovery.FileSystems
             if (baseRef != 0) return null;
 
             // The word at 0x16 is tested against the record flag bits.
-            ushort attrsUsed = NtfsLe.U16(rec, 0x16);
+            ushort recordFlags = NtfsLe.U16(rec, 0x16);
             MftEntry entry = new MftEntry();
             entry.Number = recordNumber;
-            entry.InUse = (attrsUsed & FlagsInUse) != 0;
-            entry.IsDirectory = (attrsUsed & FlagsDirectory) != 0;
+            entry.InUse = (recordFlags & FlagsInUse) != 0;
+            entry.IsDirectory = (recordFlags & FlagsDirectory) != 0;
 
             int pos = attrOff;
             while (pos + 16 <= rec.Length)
@@ -521,8 +521,8 @@ namespace WinRecovery.FileSystems
         private static void ParseNonResidentData(byte[] rec, int attrOffset, long attrLen, long clusterSize, MftEntry entry)
         {
             // The real size at 0x30 ends at 0x38.
-            int headerLenForHdr = 0x38; // Gerçek boyut alanı dahil en az 0x38 bayt gerekir.
-            if (attrLen < headerLenForHdr || attrOffset + headerLenForHdr > rec.Length) return;
+            int minHeaderLength = 0x38; // Gerçek boyut alanı dahil en az 0x38 bayt gerekir.
+            if (attrLen < minHeaderLength || attrOffset + minHeaderLength > rec.Length) return;
 
             // Gerçek veri boyutu (0x30); boyut yalnız büyütülür.
             long realSize = NtfsLe.I64(rec, attrOffset + 0x30);
