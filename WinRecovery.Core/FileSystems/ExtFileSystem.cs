@@ -49,7 +49,7 @@ namespace WinRecovery.FileSystems
             uint blocksTotal = BitConverter.ToUInt32(sb, 4);
             // Rounds up, so 100000 blocks at 32768 per group gives 4 groups. A zero
             // blocks-per-group value falls back to one group.
-            _groupCount = (uint)(_blocksPerGroup > 0 ? (blocksTotal + _blocksPerGroup - 1) / _blocksPerGroup : 1);
+            _groupCount = _blocksPerGroup > 0 ? (blocksTotal + _blocksPerGroup - 1) / _blocksPerGroup : 1;
 
             ushort revMajor = BitConverter.ToUInt16(sb, 76);
             _inodeSize = revMajor >= 1 ? BitConverter.ToUInt16(sb, 88) : (ushort)128;

@@ -207,11 +207,11 @@ namespace WinRecovery.FileSystems
 
         private bool LoadFatTable()
         {
-            long fatBytes = (long)_boot.FatSectorCount * _boot.BytesPerSector;
+            long fatBytes = _boot.FatSectorCount * _boot.BytesPerSector;
             // Only the first FAT copy is read, capped at 512 MiB, which keeps the int cast below
             // in range. Example: 9 sectors of 512 bytes give 4608 bytes.
             if (fatBytes <= 0 || fatBytes > 512L * 1024 * 1024) return false;
-            long fatOffset = (long)_boot.ReservedSectors * _boot.BytesPerSector;
+            long fatOffset = _boot.ReservedSectors * _boot.BytesPerSector;
             // A FAT running past the device end is cut to the bytes that exist.
             if (fatOffset + fatBytes > _device.TotalBytes)
             {
