@@ -224,9 +224,8 @@ namespace WinRecovery.FileSystems
             // The whole volume is scanned once, on first use. Later calls read the cached lists.
             Scan();
 
-            var store = _childrenByDirCluster;
             var result = new List<IFileEntry>();
-            if (store.TryGetValue(entry.Meta, out var list))
+            if (_childrenByDirCluster.TryGetValue(entry.Meta, out var list))
             {
                 for (int i = 0; i < list.Count; i++)
                 {

@@ -63,8 +63,7 @@ namespace WinRecovery.FileSystems
             if (device == null) throw new ArgumentNullException("device");
             _device = device;
             // Sektör 0 BPB'si okunamıyor veya geçersiz: hiçbir FAT nesnesi oluşturulmaz.
-            byte[] boot0 = ReadSectorZero(device);
-            _boot = FatBootSector.TryParse(boot0);
+            _boot = FatBootSector.TryParse(ReadSectorZero(device));
             // Throws instead of building an object without a boot sector; probe with TryDetect to
             // avoid the exception.
             if (_boot == null) throw new NotSupportedException("sektor 0 FAT BPB girdisi degil; TryDetect kullanin");
