@@ -98,7 +98,7 @@ namespace WinRecovery.FileSystems
             }
         }
 
-        public System.Collections.Generic.IEnumerable<Core.IFileEntry> Enumerate(Core.IFileEntry directory)
+        public IEnumerable<Core.IFileEntry> Enumerate(Core.IFileEntry directory)
         {
             if (directory == null) throw new ArgumentNullException("directory");
             // Meta holds the MFT record number only on entries built by this class.
@@ -125,7 +125,7 @@ namespace WinRecovery.FileSystems
         /// Lists every parsed base record whose in-use flag is clear, directories included. Paths
         /// stop at the first parent that was not parsed.
         /// </summary>
-        public System.Collections.Generic.IEnumerable<Core.IFileEntry> EnumerateDeleted()
+        public IEnumerable<Core.IFileEntry> EnumerateDeleted()
         {
             ScanEntries();
             List<Core.IFileEntry> list = new List<Core.IFileEntry>();
