@@ -49,7 +49,8 @@ namespace WinRecovery.Tests.Engine
             public long SectorSize => 512;
             public long TotalBytes => 8192;
             public bool IsReadOnly => true;
-            public int Read(long blockOffset, byte[] buffer, int count) { Thread.Sleep(300); buffer.AsSpan(0, count).Fill(0xFF); return count; }
+            public readonly ManualResetEventSlim Gate = new ManualResetEventSlim(), Done = new ManualResetEventSlim();
+            public int Read(long blockOffset, byte[] buffer, int count) { Gate.Wait(); buffer.AsSpan(0, count).Fill(0xFF); Done.Set(); return count; }
             public void Dispose() { }
         }
 
@@ -145,9 +146,11 @@ namespace WinRecovery.Tests.Engine
             var map = new BadSectorMap();
             byte[] buffer = new byte[512];
 
-            Assert.Equal(0, new SlowDevice().ReadUnalignedWithTimeout(0, buffer, 512, 20, map));
+            var device = new SlowDevice();
+            Assert.Equal(0, device.ReadUnalignedWithTimeout(0, buffer, 512, 20, map));
             Assert.True(map.IsBad(0));
-            Thread.Sleep(600);
+            device.Gate.Set();
+            Assert.True(device.Done.Wait(5000));
             Assert.Equal(new byte[512], buffer);
         }
     }
