@@ -18,7 +18,7 @@ namespace WinRecovery.Disk
         /// </summary>
         public const uint ShareReadWrite = 0x00000003;
         public const uint OpenExisting = 3;
-        public const uint IoClrDiskGetDriveGeometryEx = 0x000700A0;
+        public const uint IoctlDiskGetDriveGeometryEx = 0x000700A0;
         public const uint IoctlDiskGetLengthInfo = 0x0007405C;
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
@@ -119,7 +119,7 @@ namespace WinRecovery.Disk
             byte[] payload = new byte[64];
             uint written;
             // At least 32 bytes are required: the 24-byte DISK_GEOMETRY plus the 8-byte DiskSize.
-            if (!DeviceIoControl(handle, IoClrDiskGetDriveGeometryEx, IntPtr.Zero, 0, payload, (uint)payload.Length, out written, IntPtr.Zero) || written < 32)
+            if (!DeviceIoControl(handle, IoctlDiskGetDriveGeometryEx, IntPtr.Zero, 0, payload, (uint)payload.Length, out written, IntPtr.Zero) || written < 32)
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error(), "DISK_GEOMETRY_EX sorgulama basarisiz");
             }
