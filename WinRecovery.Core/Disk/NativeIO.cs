@@ -86,10 +86,8 @@ namespace WinRecovery.Disk
                     }
                 }
 
-                byte[] readTarget = target;
-                uint toRead = (uint)remaining;
                 uint actuallyRead;
-                if (!ReadFile(handle, readTarget, toRead, out actuallyRead, IntPtr.Zero))
+                if (!ReadFile(handle, target, (uint)remaining, out actuallyRead, IntPtr.Zero))
                 {
                     int code = Marshal.GetLastWin32Error();
                     throw new Win32Exception(code, "okuma basarisiz (kaynak=false, offset=" + sourceHint + ")");
@@ -105,7 +103,7 @@ namespace WinRecovery.Disk
                 int length = (int)actuallyRead;
                 if (total > 0)
                 {
-                    Buffer.BlockCopy(readTarget, 0, buffer, total, length);
+                    Buffer.BlockCopy(target, 0, buffer, total, length);
                 }
 
                 total += length;
