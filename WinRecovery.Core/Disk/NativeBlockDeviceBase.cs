@@ -31,14 +31,14 @@ namespace WinRecovery.Disk
             DisplayName = displayName;
             _kind = kind;
 
-            long tmpSector;
-            long tmpTotal;
+            long sectorSize;
+            long totalBytes;
             try
             {
-                NativeIO.QueryGeometry(handle, out tmpSector, out tmpTotal);
+                NativeIO.QueryGeometry(handle, out sectorSize, out totalBytes);
                 // Only 512 and 4096 are accepted. Any other reported size makes the constructor
                 // throw NotSupportedException.
-                SectorSize = ValidateSectorSize(tmpSector);
+                SectorSize = ValidateSectorSize(sectorSize);
             }
             catch
             {
@@ -47,7 +47,7 @@ namespace WinRecovery.Disk
                 handle.Dispose();
                 throw;
             }
-            TotalBytes = tmpTotal;
+            TotalBytes = totalBytes;
         }
 
         public string DisplayName { get; private set; }

@@ -134,10 +134,10 @@ namespace WinRecovery.Disk
             // DiskSize. If it fails, the geometry size is kept.
             if (DeviceIoControl(handle, IoctlDiskGetLengthInfo, IntPtr.Zero, 0, lengthInfo, (uint)lengthInfo.Length, out lengthWritten, IntPtr.Zero) && lengthWritten >= 8)
             {
-                long gl = BitConverter.ToInt64(lengthInfo, 0);
-                if (gl > 0)
+                long reportedLength = BitConverter.ToInt64(lengthInfo, 0);
+                if (reportedLength > 0)
                 {
-                    totalBytes = gl;
+                    totalBytes = reportedLength;
                 }
             }
         }
