@@ -171,9 +171,9 @@ namespace WinRecovery.Disk
                 }
 
                 // 1024 ofsetindeki sektörün kontrolü
-                int mftBytes = BlockDeviceExtensions.ReadUnalignedWithTimeout(device, 1024, testSector, 512, 1000, null);
+                int sector1024Bytes = BlockDeviceExtensions.ReadUnalignedWithTimeout(device, 1024, testSector, 512, 1000, null);
                 // This second read starts at byte 1024, the third 512-byte sector.
-                if (mftBytes <= 0)
+                if (sector1024Bytes <= 0)
                 {
                     reason = "Bölüm başlangıç sektörleri yanıt vermiyor.";
                     return false;
