@@ -50,8 +50,8 @@ namespace WinRecovery.Disk
             long ss = device.SectorSize;
             long physicalStart = offset;
             // Clipped to the device end. The length is at most count, so it fits in an int.
-            long tumBufferEnd = Math.Min(offset + count, device.TotalBytes);
-            int explicitLength = (int)(tumBufferEnd - physicalStart);
+            long requestEnd = Math.Min(offset + count, device.TotalBytes);
+            int explicitLength = (int)(requestEnd - physicalStart);
 
             // Aligned request: read directly into the caller's buffer.
             if (physicalStart % ss == 0 && explicitLength % ss == 0)
@@ -64,7 +64,7 @@ namespace WinRecovery.Disk
             try
             {
                 int written = 0;
-                long readedTotal;
+                long readPosition;
 
                 if (physicalStart % ss != 0)
                 {
@@ -75,39 +75,39 @@ namespace WinRecovery.Disk
                     int loadCount = (int)Math.Min(ss, device.TotalBytes - headStart);
                     device.Read(headStart, temp, loadCount);
                     int headOffset = (int)(physicalStart - headStart);
-                    int headReal = (int)Math.Min(ss - headOffset, tumBufferEnd - physicalStart);
+                    int headReal = (int)Math.Min(ss - headOffset, requestEnd - physicalStart);
                     Buffer.BlockCopy(temp, headOffset, buffer, 0, headReal);
                     written += headReal;
                 }
 
-                readedTotal = physicalStart + written;
+                readPosition = physicalStart + written;
 
                 // Whole sectors up to the last boundary at or below the end. For offset 1000 and
                 // count 2000, that is 2560 - 1024 = 1536 bytes. A request inside one sector gives
                 // zero or less, and the loop is skipped.
-                long aligned = (tumBufferEnd / ss) * ss - readedTotal;
+                long aligned = (requestEnd / ss) * ss - readPosition;
                 while (aligned > 0)
                 {
-                    long parkNum = Math.Min(aligned, MaxChunkBytes);
+                    long chunkLength = Math.Min(aligned, MaxChunkBytes);
                     // Keeps each chunk a sector multiple. 4 MiB already is one for 512- and
                     // 4096-byte sectors.
-                    parkNum -= parkNum % ss;
-                    device.Read(readedTotal, temp, (int)parkNum);
-                    Buffer.BlockCopy(temp, 0, buffer, written, (int)parkNum);
-                    written += (int)parkNum;
-                    readedTotal += parkNum;
-                    aligned -= parkNum;
+                    chunkLength -= chunkLength % ss;
+                    device.Read(readPosition, temp, (int)chunkLength);
+                    Buffer.BlockCopy(temp, 0, buffer, written, (int)chunkLength);
+                    written += (int)chunkLength;
+                    readPosition += chunkLength;
+                    aligned -= chunkLength;
                 }
 
                 // In the example, 3000 - 2560 = 440 bytes are copied from the sector at 2560.
-                int rest = (int)(tumBufferEnd - (physicalStart + written));
+                int rest = (int)(requestEnd - (physicalStart + written));
 
                 if (rest > 0)
                 {
-                    long recoveredOffset = (physicalStart + written) / ss * ss;
-                    int knowSize = (int)Math.Min(ss, device.TotalBytes - recoveredOffset);
-                    device.Read(recoveredOffset, temp, knowSize);
-                    int realStart = (int)(physicalStart + written - recoveredOffset);
+                    long tailStart = (physicalStart + written) / ss * ss;
+                    int tailLoadCount = (int)Math.Min(ss, device.TotalBytes - tailStart);
+                    device.Read(tailStart, temp, tailLoadCount);
+                    int realStart = (int)(physicalStart + written - tailStart);
                     Buffer.BlockCopy(temp, realStart, buffer, written, rest);
                     written += rest;
                 }
