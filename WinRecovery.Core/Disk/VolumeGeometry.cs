@@ -58,18 +58,18 @@ namespace WinRecovery.Disk
                             // Both values are log2 sizes. Bounds: sector 512 B to 2 MB, cluster at
                             // most 2^25 bytes.
                             int bsBits = (int)boot[108];      // BytesPerSectorShift @ 0x6C
-                            int bspBits = (int)boot[109];     // SectorsPerClusterShift @ 0x6D
-                            if (bsBits >= 9 && bsBits <= 21 && bspBits >= 0 && bsBits + bspBits <= 25)
+                            int spcBits = (int)boot[109];     // SectorsPerClusterShift @ 0x6D
+                            if (bsBits >= 9 && bsBits <= 21 && spcBits >= 0 && bsBits + spcBits <= 25)
                             {
                                 // exFAT data clusters are numbered from 2, so cluster 2 is the
                                 // first one in the cluster heap.
                                 if (clusterStart < 2) return -1;
                                 long bytesPerSector = (long)1 << bsBits;
-                                long bytesPerCluster = (long)1 << (bsBits + bspBits);
-                                uint clusterHeartbeatOffsetInSectors = BitConverter.ToUInt32(boot, 88); // @ 0x58
-                                // Example: heap at sector 2048, bsBits 9, bspBits 3. Cluster 5
+                                long bytesPerCluster = (long)1 << (bsBits + spcBits);
+                                uint clusterHeapOffsetInSectors = BitConverter.ToUInt32(boot, 88); // @ 0x58
+                                // Example: heap at sector 2048, bsBits 9, spcBits 3. Cluster 5
                                 // maps to 2048*512 + 3*4096 = 1060864.
-                                return (long)clusterHeartbeatOffsetInSectors * bytesPerSector + (clusterStart - 2L) * bytesPerCluster;
+                                return (long)clusterHeapOffsetInSectors * bytesPerSector + (clusterStart - 2L) * bytesPerCluster;
                             }
                         }
 
@@ -81,8 +81,8 @@ namespace WinRecovery.Disk
                             long rsv = (long)(boot[14] | (boot[15] << 8)); // @ 0x0E Reserved sectors
                             long nf = (long)boot[16];                      // @ 0x10 Number of FATs
                             long rde = (long)(boot[17] | (boot[18] << 8)); // @ 0x11 Root Dir Entry Count
-                            long tsec16 = (long)(boot[22] | (boot[23] << 8)); // @ 0x16 FAT size in sectors
-                            long tsec32 = (long)BitConverter.ToUInt32(boot, 36); // @ 0x24 FAT32 FAT size
+                            long fatSize16 = (long)(boot[22] | (boot[23] << 8)); // @ 0x16 FAT size in sectors
+                            long fatSize32 = (long)BitConverter.ToUInt32(boot, 36); // @ 0x24 FAT32 FAT size
 
                             // Accepts "FAT" at 0x36 (FAT12/16 label) or at 0x52 (FAT32 label).
                             // validGeometry alone is also enough.
@@ -90,7 +90,7 @@ namespace WinRecovery.Disk
                             bool validBps = bps >= 512 && bps <= 4096 && (bps & (bps - 1)) == 0;  // 2'nin kuvveti
                             bool validSpc = spc >= 1 && spc <= 128 && (spc & (spc - 1)) == 0;     // 2'nin kuvveti
                             bool validNf = nf >= 1 && nf <= 4;
-                            bool validGeometry = validBps && validSpc && rsv > 0 && validNf && (tsec16 > 0 || tsec32 > 0);
+                            bool validGeometry = validBps && validSpc && rsv > 0 && validNf && (fatSize16 > 0 || fatSize32 > 0);
 
                             // This is reached only when neither NTFS nor exFAT matched, even
                             // though those boot sectors also end in 55 AA.
@@ -104,13 +104,13 @@ namespace WinRecovery.Disk
                                 
                                 // Holds the size of one FAT in sectors. The 16-bit field at 0x16
                                 // is used when it is nonzero, otherwise the 32-bit field at 0x24.
-                                long totalSectors = tsec16 > 0 ? tsec16 : tsec32;
+                                long fatSizeSectors = fatSize16 > 0 ? fatSize16 : fatSize32;
 
                                 // 32 bytes per root entry, rounded up to whole sectors. Example:
                                 // 512 entries at bps 512 is 32 sectors. FAT32 stores 0 here,
                                 // giving 0.
                                 long rootDirSectors = rde == 0 ? 0 : ((rde * 32) + bps - 1) / bps;
-                                long dataSector = rsv + (nf * totalSectors) + rootDirSectors;
+                                long dataSector = rsv + (nf * fatSizeSectors) + rootDirSectors;
                                 
                                 // Example FAT16: rsv 1, nf 2, FAT size 200, root 32 gives data
                                 // sector 433. With bps 512 and spc 4, cluster 10 maps to 433*512 +
