@@ -345,22 +345,22 @@ namespace WinRecovery.Disk
             // Offset 0 reuses the prefix path and its source order.
             if (fileOffset <= 0) return ReadEntryPrefix(device, entry, buffer, want);
 
-            var ext2 = entry as IExtendedFileEntry;
-            if (ext2 != null && ext2.ResidentData != null && ext2.ResidentData.Length > 0)
+            var extended = entry as IExtendedFileEntry;
+            if (extended != null && extended.ResidentData != null && extended.ResidentData.Length > 0)
             {
                 // An offset past the resident data yields 0 bytes.
-                if (fileOffset >= ext2.ResidentData.Length) return 0;
-                int n = (int)Math.Min(want, ext2.ResidentData.Length - fileOffset);
-                Buffer.BlockCopy(ext2.ResidentData, (int)fileOffset, buffer, 0, n);
+                if (fileOffset >= extended.ResidentData.Length) return 0;
+                int n = (int)Math.Min(want, extended.ResidentData.Length - fileOffset);
+                Buffer.BlockCopy(extended.ResidentData, (int)fileOffset, buffer, 0, n);
                 return n;
             }
-            if (ext2 != null && ext2.Extents != null && ext2.Extents.Count > 0)
+            if (extended != null && extended.Extents != null && extended.Extents.Count > 0)
             {
                 long currentFileOffset = 0;
                 int totalWritten = 0;
-                for (int i = 0; i < ext2.Extents.Count && totalWritten < want; i++)
+                for (int i = 0; i < extended.Extents.Count && totalWritten < want; i++)
                 {
-                    DataExtent ext = ext2.Extents[i];
+                    DataExtent ext = extended.Extents[i];
                     if (ext.Length <= 0) continue;
                     long extEnd = currentFileOffset + ext.Length;
                     // Extents that end before the current position are skipped, while their
@@ -395,9 +395,9 @@ namespace WinRecovery.Disk
                 }
                 return totalWritten;
             }
-            if (ext2 != null && ext2.RawByteOffset.HasValue && ext2.RawByteOffset.Value >= 0)
+            if (extended != null && extended.RawByteOffset.HasValue && extended.RawByteOffset.Value >= 0)
             {
-                long off = ext2.RawByteOffset.Value;
+                long off = extended.RawByteOffset.Value;
                 // The raw offset path treats the file as contiguous on the device from
                 // RawByteOffset.
                 long shifted = off + fileOffset;
