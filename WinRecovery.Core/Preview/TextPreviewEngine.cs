@@ -158,12 +158,12 @@ namespace WinRecovery.Preview
             }
 
             // BOM olmayan fakat null byte oranı yüksek olanları reddet
-            bool isBinary = !(bytesRead >= 2 && ((buffer[0] == 0xFF && buffer[1] == 0xFE) || (buffer[0] == 0xFE && buffer[1] == 0xFF)));
+            bool hasNoUtf16Bom = !(bytesRead >= 2 && ((buffer[0] == 0xFF && buffer[1] == 0xFE) || (buffer[0] == 0xFE && buffer[1] == 0xFF)));
             // Data is rejected as binary only when all of these hold: it has no UTF-16 BOM, the
             // sample has more than 5 zero bytes, and the extension is not in the text list. A
             // listed extension always reaches decoding. UTF-16 text has many zero bytes, which is
             // why a UTF-16 BOM exempts it.
-            if (isBinary && nullCount > 5 && !extensionMatch)
+            if (hasNoUtf16Bom && nullCount > 5 && !extensionMatch)
             {
                 return new TextPreviewResult
                 {
