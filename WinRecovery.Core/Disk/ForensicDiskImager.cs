@@ -9,8 +9,6 @@ using WinRecovery.Security;
 
 namespace WinRecovery.Disk
 {
-    #region S.M.A.R.T. ve Bozuk Sektör Bölgesi Tolerans Modülü
-
     /// <summary>
     /// Adli düzeyde disk imajlama işleminin sonucu: başarı durumu, hata mesajı,
     /// yazılan toplam bayt, bozuk sektör sayısı ve hedef dosya yolu.
@@ -188,5 +186,4 @@ namespace WinRecovery.Disk
             }
         }
     }
-    #endregion
 }

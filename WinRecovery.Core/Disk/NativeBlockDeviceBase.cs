@@ -3,8 +3,6 @@ using WinRecovery.Core;
 
 namespace WinRecovery.Disk
 {
-    #region Disk I/O arka uç modülü
-
     /// <summary>
     /// Windows disk I/O arka uç modülü. Temel ham (raw) kanal; hizalanmış, 512/4096 
     /// katsayısında blok okuma gerçekleştirir. Hizalanmamış okumalar için IBlockDevice uzantısındaki
@@ -125,6 +123,4 @@ namespace WinRecovery.Disk
         {
         }
     }
-
-    #endregion
 }

@@ -4,8 +4,6 @@ using System.Runtime.InteropServices;
 
 namespace WinRecovery.Disk
 {
-    #region İzin ve Win32 Yardımcıları
-
     /// <summary>
     /// Win32 aygıt/birim (volume) okuma yardımcı sınıfı.
     /// </summary>
@@ -142,5 +140,4 @@ namespace WinRecovery.Disk
             }
         }
     }
-    #endregion
 }

@@ -4,8 +4,6 @@ using WinRecovery.Core;
 
 namespace WinRecovery.Disk
 {
-    #region RawImageDevice (.img Birebir Disk Sektör Analizi)
-
     /// <summary>
     /// Denetlenen bir ham disk imajını (.img) okuduğumuz IBlockDevice sınıfıdır. 
     /// Dosya salt okunur ve FileOptions.None kipinde, sektör boyutunda tamponla açılır.
@@ -80,5 +78,4 @@ namespace WinRecovery.Disk
             _stream.Dispose();
         }
     }
-    #endregion
 }
