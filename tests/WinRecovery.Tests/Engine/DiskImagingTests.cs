@@ -42,7 +42,7 @@ namespace WinRecovery.Tests.Engine
             public void Dispose() { }
         }
 
-        /// <summary>A device whose reads answer only after a delay, as a failing disk does.</summary>
+        /// <summary>A device whose reads hang until the test opens its gate, as a failing disk does.</summary>
         private sealed class SlowDevice : IBlockDevice
         {
             public string DisplayName => "slow";
